@@ -1,0 +1,9 @@
+namespace Ixvitor.Core.Layout;
+
+public enum LayoutStyle
+{
+    Auto = 0,
+    Tree = 1,
+    Layered = 2,
+    Radial = 3,
+}

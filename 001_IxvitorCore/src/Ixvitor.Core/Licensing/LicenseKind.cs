@@ -1,0 +1,7 @@
+namespace Ixvitor.Core.Licensing;
+
+public enum LicenseKind
+{
+    Paid = 0,
+    Evaluation = 1,
+}

@@ -1,0 +1,6 @@
+namespace Ixvitor.Core.Visio;
+
+public sealed class VisioFormatException : Exception
+{
+    public VisioFormatException(string message) : base(message) { }
+}

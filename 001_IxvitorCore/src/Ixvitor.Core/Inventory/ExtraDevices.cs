@@ -133,7 +133,7 @@ public static class ExtraDevices
             try
             {
                 var props = await swis.QueryAsync("SELECT Name FROM Metadata.Property WHERE EntityName = @e",
-                    new() { ["e"] = entity }, ct);
+                    new Dictionary<string, object?> { ["e"] = entity }, ct);
                 var cols = props.Select(r => (string?)r["Name"]).OfType<string>().ToList();
                 var node = cols.FirstOrDefault(c => c.Equals("NodeID", StringComparison.OrdinalIgnoreCase));
                 var name = cols.FirstOrDefault(c => c.Contains("SystemName", StringComparison.OrdinalIgnoreCase))

@@ -111,7 +111,7 @@ public static class InventoryLoader
         {
             var rows = await swis.QueryAsync(
                 "SELECT Field FROM Orion.CustomProperty WHERE TargetEntity = 'Orion.NodesCustomProperties'",
-                cancellationToken: ct);
+                ct: ct);
             return rows.Select(r => (string?)r["Field"]).OfType<string>().OrderBy(s => s).ToList();
         }
         catch (SwisRequestException)
@@ -132,7 +132,7 @@ public static class InventoryLoader
 
         var rows = await swis.QueryAsync(
             $"SELECT NodeID, {property} AS Value FROM Orion.NodesCustomProperties",
-            cancellationToken: ct);
+            ct: ct);
 
         return rows
             .Where(r => r["Value"] != null)
@@ -146,7 +146,7 @@ public static class InventoryLoader
         {
             try
             {
-                return await swis.QueryAsync(queries[i], cancellationToken: ct);
+                return await swis.QueryAsync(queries[i], ct: ct);
             }
             catch (SwisRequestException ex) when (i < queries.Length - 1)
             {

@@ -1,5 +1,3 @@
-using Ixvitor.Core.Syslog;
-
 namespace Ixvitor.Core.Inventory;
 
 /// <summary>

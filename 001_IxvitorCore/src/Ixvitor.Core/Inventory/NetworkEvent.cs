@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Ixvitor.Core.Link;
-using Ixvitor.Core.Model;
 
 namespace Ixvitor.Core.Inventory;
 

@@ -530,9 +530,9 @@ public static class NetworkFactsLoader
         }
         switch (protocol)
         {
-            // OSPF: 2 and 8 are established, any other code up to 7 isn't.
+            // OSPF: 4 (2-way) and 8 (full) are established, any other code up to 7 isn't.
             case "OSPF" or "OSPFv3" when code is >= 1:
-                return code is 2 or 8 ? true : code <= 7 ? false : null;
+                return code is 4 or 8 ? true : code <= 7 ? false : null;
             // BGP: 1 to 5 not yet, 6 Established.
             case "BGP" when code is >= 1:
                 return code is >= 1 and <= 5 ? false : code == 6 ? true : null;

@@ -11,7 +11,7 @@ public sealed record LicenseStatus(LicenseState State, License? License,
     /// <summary>Anything but Full means writes are off; a revoked license locks.</summary>
     public LicenseMode Mode => State switch
     {
-        LicenseState.Evaluation or LicenseState.Full => LicenseMode.Full,
+        LicenseState.Valid or LicenseState.ExpiringSoon => LicenseMode.Full,
         LicenseState.Revoked   => LicenseMode.Locked,
         _                      => LicenseMode.ReadOnly,
     };

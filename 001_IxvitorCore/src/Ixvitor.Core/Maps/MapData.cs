@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Ixvitor.Core.Swis;
 
 namespace Ixvitor.Core.Maps;
 

@@ -19,8 +19,8 @@ public sealed record MapDiff(int Moved, int Added, int Removed, bool OtherChange
 	/// aren't individually listed - they're summed into OtherChanges.</summary>
 	public static MapDiff Between(MapProject before, MapProject after)
 	{
-		var oldDevices = MapData.Devices(before.Data).ToDictionary(d => d.Opid);
-		var newDevices = MapData.Devices(after.Data).ToDictionary(d => d.Opid);
+		var oldDevices = MapData.Devices(before.Data).GroupBy(d => d.Opid).ToDictionary(g => g.Key, g => g.First());
+		var newDevices = MapData.Devices(after.Data).GroupBy(d => d.Opid).ToDictionary(g => g.Key, g => g.First());
 
 		int moved = newDevices.Values.Count(d =>
 			oldDevices.TryGetValue(d.Opid, out var o) && (o.X != d.X || o.Y != d.Y));

@@ -77,8 +77,8 @@ public static class MapUpdater
         var loaded = await repo.LoadAsync(map, ct);
         var positions = Plan(MapData.Devices(loaded.Data), inventory, tiers, add, remove, out var madeRoom);
 
-        var (backup, plan) = await MapWriter.WriteAsync(repo, map, positions, removeOthers: false, correctNames: true, log: log, ct: ct,
-            linkMetrics: LinkMetrics.KeepCurrent, extraOpids: remove);
+        var (backup, plan) = await MapWriter.WriteAsync(repo, map, positions, removeOthers: false, allowCollisions: true, log: log, ct: ct,
+            metrics: LinkMetrics.KeepCurrent, remove: remove);
 
         // A device that already has a dependency stays exactly as it is; every other new device gets one.
         var deps = 0;
@@ -92,7 +92,7 @@ public static class MapUpdater
             foreach (var device in add.Where(n => n.Uri != null))
             {
                 if (existing.Any(e => string.Equals(e.ChildUri, device.Uri, StringComparison.OrdinalIgnoreCase))) continue;
-                deps += (await DeviceDependencies.MakeAutomaticAsync(swis, device, scope, tiers, ct)).Written;
+                deps += (await DeviceDependencies.MakeAutomaticAsync(swis, device, scope, tiers, ct)).Created;
             }
         }
 

@@ -28,7 +28,7 @@ public static class MapWriter
         var metricsBefore = (string)project.Data["metricsPillVisibility"]!;
         var metricsAfter = LinkMetricsValues.ToStored(metrics);
 
-        var existing = MapData.Devices(project.Data).ToDictionary(d => d.Opid);
+        var existing = MapData.Devices(project.Data).GroupBy(d => d.Opid).ToDictionary(g => g.Key, g => g.First());
         var wanted = placements.ToDictionary(p => p.Opid);
         var moves = new List<PlannedMove>();
         var adds = new List<PlannedAdd>();
@@ -167,7 +167,7 @@ public static class MapWriter
 
         //  Read it back and compare.
         var readBack = await repo.LoadAsync(map, ct);
-        var written = MapData.Devices(readBack.Data).ToDictionary(d => d.Opid);
+        var written = MapData.Devices(readBack.Data).GroupBy(d => d.Opid).ToDictionary(g => g.Key, g => g.First());
         var moved = placements
             .Where(p => !written.TryGetValue(p.Opid, out var d) || d.X != p.X || d.Y != p.Y)
             .ToList();

@@ -1,9 +1,7 @@
 using Ixvitor.Core.Inventory;
 using Ixvitor.Core.Layout;
 using Ixvitor.Core.Logging;
-using Ixvitor.Core.Storage;
 using Ixvitor.Core.Swis;
-using CoreJson = Ixvitor.Core.Json.Json;
 
 namespace Ixvitor.Core.Maps;
 

@@ -65,6 +65,34 @@ public sealed class SwisClient : ISwis, IDisposable
 		_baseUrl = $"https://{host}:{port}/SolarWinds/InformationService/v3/Json/";
 	}
 
+	/// <summary>Opens a connection and proves the login with one cheap query.</summary>
+	/// <exception cref="SwisAuthException">The server refused the user name or password.</exception>
+	public static async Task<SwisClient> ConnectAsync(ServerAddress address, string user, string password,
+		string? certificateThumbprint = null, CancellationToken ct = default)
+	{
+		// Each request times itself; the client's own timeout would cut long queries short.
+		var http = new HttpClient(CreateHandler(certificateThumbprint)) { Timeout = Timeout.InfiniteTimeSpan };
+		http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+			Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(user + ":" + password)));
+		var client = new SwisClient(http, address.Host, address.Port, user, AppLog.Instance);
+		try
+		{
+			await client.QueryAsync("SELECT TOP 1 NodeID FROM Orion.Nodes", null, ct, LoginTimeout);
+			client._log.Info(Source, $"Signed in to {address} as {user}.");
+			return client;
+		}
+		catch (SwisRequestException ex) when (ex.StatusCode == (int)HttpStatusCode.Unauthorized)
+		{
+			client.Dispose();
+			throw new SwisAuthException($"{address.Host} refused the user name or password.");
+		}
+		catch
+		{
+			client.Dispose();
+			throw;
+		}
+	}
+
 	/// <summary>Signs in to the web console with this connection's credentials.
 	/// The web client's writes are gated by this connection's WritesBlockedBy.</summary>
 	public async Task<WebMapsClient> SignInToWebConsoleAsync(Uri console,
@@ -238,7 +266,7 @@ public sealed class SwisConnectionException(string message, Exception? inner = n
 	: Exception(message, inner);
 
 /// <summary>The server answered, but refused the request.</summary>
-public sealed class SwisRequestException(string message, int? statusCode) : Exception(message)
+public sealed class SwisRequestException(string message, int? statusCode = null) : Exception(message)
 {
 	public int? StatusCode { get; } = statusCode;
 }

@@ -108,12 +108,12 @@ public static class TierClassifier
         {
             if (anchors.Contains(node.NodeId)) continue;
             if (dist.TryGetValue(node.NodeId, out var d))
-                yield return new TierAssignment(node.NodeId, d <= 0 ? Tier.Distribution : d == 1 ? Tier.Aggregation : Tier.Access,
+                yield return new TierAssignment(node.NodeId, d <= 0 ? Tier.Distribution : d == 1 ? Tier.Distribution : Tier.Access,
                     $"{d} hop{(d == 1 ? "" : "s")} from {anchorReason}");
             else
             {
                 var links = inv.Degree(node.NodeId);
-                yield return new TierAssignment(node.NodeId, links >= 4 ? Tier.Aggregation : Tier.Access,
+                yield return new TierAssignment(node.NodeId, links >= 4 ? Tier.Distribution : Tier.Access,
                     links == 0 ? "No connections; placed with access" : $"{links} links (not connected to the core)");
             }
         }

@@ -64,6 +64,7 @@ public sealed partial class ConfigFacts
         }
         return GlobalPriority ?? DefaultPriority;
     }
+    public bool SetsPriority => VlanPriority.Count > 0 || RangePriority.Count > 0 || MstPriority.Count > 0 || GlobalPriority is not null;
     public bool Switches => _switching || Vlans.Count > 0 || StpMode is not null || SetsPriority;
 
     private bool _switching;

@@ -1,0 +1,3 @@
+namespace Ixvitor.Core.Maps;
+
+public sealed class MapNotFoundException(string message) : Exception(message);

@@ -14,7 +14,7 @@ public sealed partial class MapRow : ObservableObject
     {
         Map = map;
         _freshnessText = "Checking…";
-        _freshnessKind = StatusKind.Neutral;
+        _freshnessKind = StatusKind.Muted;
         _tag = MapTag.Empty;
         DeviceOpids = new HashSet<string>();
     }
@@ -52,7 +52,7 @@ public sealed partial class MapRow : ObservableObject
     {
         Freshness      = f;
         FreshnessText   = f?.Text ?? "Couldn't check";
-        FreshnessKind   = f is null ? StatusKind.Neutral : f.UpToDate ? StatusKind.Good : StatusKind.Warning;
+        FreshnessKind   = f is null ? StatusKind.Muted : f.UpToDate ? StatusKind.Good : StatusKind.Warning;
         FreshnessDetail = f?.Detail;
         OnPropertyChanged(nameof(UpdateText));
     }

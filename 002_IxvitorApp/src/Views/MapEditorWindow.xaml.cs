@@ -118,7 +118,7 @@ public partial class MapEditorWindow : FluentWindow
     private async void Check_Click(object sender, RoutedEventArgs e)
     {
         var findings = _vm.CheckMap()
-            .OrderByDescending(i => i.Kind == StatusKind.Critical ? 3 : i.Kind == StatusKind.Warning ? 2 : i.Kind == StatusKind.Suggestion ? 1 : 0)
+            .OrderByDescending(i => i.Kind == StatusKind.Bad ? 3 : i.Kind == StatusKind.Warning ? 2 : i.Kind == StatusKind.Muted ? 1 : 0)
             .ToList();
         var list = new StackPanel { Width = 560 };
         var brushes = new Ixvitor.App.Converters.StatusToBrushConverter();

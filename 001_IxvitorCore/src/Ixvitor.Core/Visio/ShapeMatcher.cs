@@ -3,7 +3,7 @@ using Ixvitor.Core.Inventory;
 namespace Ixvitor.Core.Visio;
 
 /// <summary>One shape paired with the device it stands for.</summary>
-public sealed record ShapeMatch(VisioShape Shape, NetworkNode Node, MatchMethod Method, int Confidence)
+public sealed record ShapeMatch(VisioShape Shape, NetworkNode? Node, MatchMethod Method, int Confidence)
 {
     public string Explanation => Method switch
     {

@@ -98,7 +98,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
 
     public MapFilterViewModel Filter { get; }
     public ObservableCollection<CanvasNode> Nodes { get; } = new();
-    public List<(int, int)> Links { get; } = new();
+    public List<(int A, int B)> Links { get; } = new();
     public List<MapDecoration> Decorations { get; } = new();
     public List<(int, int)> DrawingOnlyLinks { get; } = new();
 
@@ -146,9 +146,9 @@ public sealed partial class LayoutWorkspace : ObservableObject
             facts = facts.With("Status", onMap.GroupBy(n => n.NodeId).ToDictionary(g => g.Key, g => HealthOf(g.First()) switch
             {
                 DeviceHealth.Up => "Up",
-                DeviceHealth.Warning => "Up, with an alert",
+                DeviceHealth.Alert => "Up, with an alert",
                 DeviceHealth.Down => "Down",
-                DeviceHealth.Unreachable => "Unreachable or unknown",
+                DeviceHealth.Unknown => "Unreachable or unknown",
                 _ => "",
             }));
         return facts.With("Tier", onMap.GroupBy(n => n.NodeId).ToDictionary(g => g.Key, g => g.First().Tier.ToString()));
@@ -215,7 +215,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
         foreach (var e in recent.Where(e => e.IsProblem).OrderBy(e => Severity(e.Kind)).ThenByDescending(e => e.TimeUtc))
             Badges.TryAdd(e.NodeId, e);
 
-        var loops = recent.Where(e => e.Kind == EventKind.MacFlap).ToList();
+        var loops = recent.Where(e => e.Kind == EventKind.Loop).ToList();
         foreach (var loop in loops)
         {
             LoopNodes.Add(loop.NodeId);
@@ -248,14 +248,12 @@ public sealed partial class LayoutWorkspace : ObservableObject
     /// <summary>Lower is worse; decides which problem a device's badge shows.</summary>
     public static int Severity(EventKind kind) => kind switch
     {
-        EventKind.MacFlap => 0,
-        EventKind.ErrDisabled => 1,
-        EventKind.SpanningTree => 2,
+        EventKind.Loop => 0,
+        EventKind.PortBlocked => 1,
+        EventKind.RootChange or EventKind.TopologyChange => 2,
         EventKind.NeighborDown => 3,
-        EventKind.InterfaceDown => 4,
-        EventKind.HardwareFault => 5,
-        EventKind.Reboot => 6,
-        EventKind.ConfigChange => 7,
+        EventKind.LinkDown => 4,
+        EventKind.Restart => 6,
         _ => 9,
     };
 
@@ -284,7 +282,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
     public void SetSimulation(IEnumerable<int> down, IEnumerable<int> unreachable, string? text)
     {
         Simulated.Clear();
-        foreach (var id in unreachable) Simulated[id] = DeviceHealth.Unreachable;
+        foreach (var id in unreachable) Simulated[id] = DeviceHealth.Unknown;
         foreach (var id in down) Simulated[id] = DeviceHealth.Down;
         SimulationText = text;
         Changed?.Invoke();
@@ -642,7 +640,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
 
     /// <summary>Tidy up in the default shape; see <see cref="TidyUpAs"/>.</summary>
     [RelayCommand]
-    public void TidyUp() => TidyUpAs(LayoutStyle.Hierarchical);
+    public void TidyUp() => TidyUpAs(LayoutStyle.Auto);
 
     /// <summary>
     /// Re-lay out either the selected devices (when more than one is selected) or the whole map,

@@ -143,3 +143,28 @@ public static class CompatibilityGate
         }
     }
 }
+
+/// <summary>One anonymous answer to "did it work?": versions, format and yes or no, nothing about the network.</summary>
+public sealed record CompatibilityReport(string IxvitorVersion, string? SolarWindsVersion, string? MapFormat,
+    string Action, bool Worked, string InstallId, DateTimeOffset SentAt);
+
+/// <summary>Sends the answers to Cydevex Software. Best effort: a report that can't be sent is only logged.</summary>
+public static class CompatibilityReporter
+{
+    public static string Url { get; set; } = "https://cydevexsoftware.example/compatibility";
+
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    public static async Task SendAsync(CompatibilityReport report)
+    {
+        try
+        {
+            using var response = await Http.PostAsync(Url, System.Net.Http.Json.JsonContent.Create(report));
+            response.EnsureSuccessStatusCode();
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            AppLog.Instance.Warning("Compatibility", $"The report couldn't be sent ({ex.Message}).");
+        }
+    }
+}

@@ -4,11 +4,9 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Ixvitor.App.Services;
-using Ixvitor.Core.Diff;
 using Ixvitor.Core.Inventory;
 using Ixvitor.Core.Layout;
 using Ixvitor.Core.Logging;
-using Ixvitor.Core.Map;
 using Ixvitor.Core.Swis;
 using Ixvitor.Core.Tiers;
 
@@ -114,7 +112,7 @@ public sealed partial class BuildViewModel : ObservableObject
     [RelayCommand]
     private Task ReloadDevices() => Run("Reloading devices…", async () =>
     {
-        NetworkInventory inv = await _state.InventoryAsync(force: true);
+        NetworkInventory inv = await _state.InventoryAsync(reload: true);
         SetUpPick(inv);
         if (Pick.IsLoaded) await Pick.ReloadAsync();
 

@@ -57,9 +57,9 @@ public sealed partial class LicenseViewModel : ObservableObject
 
     public string StateTitle => Status?.State switch
     {
-        LicenseState.Licensed => "Licensed",
-        LicenseState.LicensedExpiringSoon => "Licensed, ending soon",
-        LicenseState.Missing => "Not licensed",
+        LicenseState.Valid => "Licensed",
+        LicenseState.ExpiringSoon => "Licensed, ending soon",
+        LicenseState.Unlicensed => "Not licensed",
         LicenseState.Expired => "License ended",
         LicenseState.WrongInstance => "Licensed for another server",
         LicenseState.Invalid => "License file not valid",
@@ -69,10 +69,10 @@ public sealed partial class LicenseViewModel : ObservableObject
 
     public StatusKind StateKind => Status?.State switch
     {
-        LicenseState.Licensed => StatusKind.Success,
-        LicenseState.LicensedExpiringSoon => StatusKind.Warning,
-        null => StatusKind.Info,
-        _ => StatusKind.Error,
+        LicenseState.Valid => StatusKind.Good,
+        LicenseState.ExpiringSoon => StatusKind.Warning,
+        null => StatusKind.Muted,
+        _ => StatusKind.Bad,
     };
 
     public string ModeText => Status?.Mode switch

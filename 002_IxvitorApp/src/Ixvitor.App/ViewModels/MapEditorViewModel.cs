@@ -155,9 +155,9 @@ public sealed partial class MapEditorViewModel : ObservableObject
             var parts = new List<string>();
             var down = Count(DeviceHealth.Down);
             if (down > 0) parts.Add($"{down} down");
-            var alertCount = Count(DeviceHealth.Alerted);
+            var alertCount = Count(DeviceHealth.Alert);
             if (alertCount > 0) parts.Add($"{alertCount} alerted");
-            var unknown = Count(DeviceHealth.Unreachable);
+            var unknown = Count(DeviceHealth.Unknown);
             if (unknown > 0) parts.Add($"{unknown} unreachable or unknown");
             StatusSummary = $"{(parts.Count == 0 ? "All devices up" : string.Join(" · ", parts))}  ·  " +
                             $"status as of {DateTime.Now:h:mm:ss tt}, refreshes every " +
@@ -528,8 +528,8 @@ public sealed partial class MapEditorViewModel : ObservableObject
             {
                 _events = await LiveReader.EventsAsync(swis, ids, EventWindow, ct: ct);
                 foreach (var node in _events
-                    .Where(e => e.Kind is EventKind.Failure or EventKind.InterfaceDown or
-                        EventKind.NeighborLost
+                    .Where(e => e.Kind is EventKind.Loop or EventKind.LinkDown or
+                        EventKind.NeighborDown
                     && now - e.TimeUtc <= LiveState.Hold)
                     .Select(e => e.NodeId)
                     .Distinct())
@@ -687,23 +687,23 @@ public sealed partial class MapEditorViewModel : ObservableObject
         var nodes = Workspace.Nodes.ToList();
 
         if (Workspace.CollisionCount > 0)
-            items.Add(new CheckItem(StatusKind.Caution,
+            items.Add(new CheckItem(StatusKind.Warning,
                 $"{Workspace.CollisionCount} name overlap(s)",
                 "Arrange > Fix overlaps (or Tidy up) spaces them out."));
         else
-            items.Add(new CheckItem(StatusKind.Ok, "No overlapping names",
+            items.Add(new CheckItem(StatusKind.Good, "No overlapping names",
                 "Every device name on the map can be read."));
 
         var onLinks = Workspace.DevicesOnLinks();
         if (onLinks is { Count: > 0 })
-            items.Add(new CheckItem(StatusKind.Problem,
+            items.Add(new CheckItem(StatusKind.Bad,
                 $"{onLinks.Count} device(s) sit on a link they aren't part of",
                 NameList(onLinks.Select(h => h.Node.Label)) +
                 ". They look connected when they aren't. Arrange > Fix overlaps moves them clear."));
 
         var onMap = nodes.Where(n => n.NodeId < 0).ToList();
         if (onMap.Count > 0)
-            items.Add(new CheckItem(StatusKind.Caution,
+            items.Add(new CheckItem(StatusKind.Warning,
                 $"{onMap.Count} element(s) aren't SolarWinds nodes",
                 NameList(onMap.Select(n => n.Label)) +
                 ". They may be deleted or unmanaged devices; select them and press Delete to tidy the map."));
@@ -717,7 +717,7 @@ public sealed partial class MapEditorViewModel : ObservableObject
             .ToHashSet();
         var noLinks = nodes.Where(n => n.NodeId > 0 && !linked.Contains(n.NodeId)).ToList();
         if (noLinks.Count > 0)
-            items.Add(new CheckItem(StatusKind.Caution,
+            items.Add(new CheckItem(StatusKind.Warning,
                 $"{noLinks.Count} device(s) with no links on this map",
                 NameList(noLinks.Select(n =>
                     _inventory?.ById.GetValueOrDefault(n.NodeId)?.ShortName ?? n.Label)) +
@@ -728,35 +728,35 @@ public sealed partial class MapEditorViewModel : ObservableObject
             n.NodeId > 0 && linked.Contains(n.NodeId) && !withParents.Contains(n.NodeId) &&
             n.Tier > Core.Tiers.Tier.Distribution).ToList();
         if (unparented.Count > 0)
-            items.Add(new CheckItem(StatusKind.Caution,
+            items.Add(new CheckItem(StatusKind.Warning,
                 $"{unparented.Count} device(s) with no dependencies",
                 NameList(unparented.Select(n =>
                     _inventory?.ById.GetValueOrDefault(n.NodeId)?.ShortName ?? n.Label)) +
                 ". If the device above them fails they alert as Down instead of Unreachable. " +
                 "Click one and choose Automatic, or write the map from Build with dependencies on."));
         else if (Details.Dependencies.Count > 0)
-            items.Add(new CheckItem(StatusKind.Ok, "Dependencies cover the map",
+            items.Add(new CheckItem(StatusKind.Good, "Dependencies cover the map",
                 "Every linked device below the core has a parent in SolarWinds."));
 
         int Count(DeviceHealth h) => nodes.Count(n => n.Health == h);
         var down = Count(DeviceHealth.Down);
-        var unknown = Count(DeviceHealth.Unreachable);
-        var alerted = Count(DeviceHealth.Alerted);
+        var unknown = Count(DeviceHealth.Unknown);
+        var alerted = Count(DeviceHealth.Alert);
         if (down > 0)
-            items.Add(new CheckItem(StatusKind.Problem, $"{down} device(s) down",
+            items.Add(new CheckItem(StatusKind.Bad, $"{down} device(s) down",
                 NameList(nodes.Where(n => n.Health == DeviceHealth.Down)
                     .Select(n => n.Label)) + "."));
         if (unknown > 0)
-            items.Add(new CheckItem(StatusKind.Caution, $"{unknown} unreachable or unknown",
-                NameList(nodes.Where(n => n.Health == DeviceHealth.Unreachable)
+            items.Add(new CheckItem(StatusKind.Warning, $"{unknown} unreachable or unknown",
+                NameList(nodes.Where(n => n.Health == DeviceHealth.Unknown)
                     .Select(n => n.Label)) +
                 ". Usually hidden behind a device that's down; their alerts are held."));
         if (alerted > 0)
-            items.Add(new CheckItem(StatusKind.Caution, $"{alerted} device(s) with warnings or alerts",
-                NameList(nodes.Where(n => n.Health == DeviceHealth.Alerted)
+            items.Add(new CheckItem(StatusKind.Warning, $"{alerted} device(s) with warnings or alerts",
+                NameList(nodes.Where(n => n.Health == DeviceHealth.Alert)
                     .Select(n => n.Label)) + "."));
         if (down + unknown + alerted == 0 && Workspace.ShowsHealth)
-            items.Add(new CheckItem(StatusKind.Ok, "Everything is up",
+            items.Add(new CheckItem(StatusKind.Good, "Everything is up",
                 "No devices on this map are down, alerted or unreachable."));
 
         return items;

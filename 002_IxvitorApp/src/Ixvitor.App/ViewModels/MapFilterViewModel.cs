@@ -287,7 +287,7 @@ public sealed partial class MapFilterViewModel : ObservableObject
         {
             "Routing adjacencies", "VRF down"
         }.Select(facet => facet + ":" + string.Join(',',
-            f.Choices(facet, Scope()).Select(c => $"{c.Value}={c.Count}"))));
+            f.Choices(facet, Scope()).Select(c => $"{c.Value}={c.Nodes}"))));
 
         if (!IsLoaded)
         {

@@ -7,7 +7,6 @@ using Ixvitor.Core.Swis;
 using Ixvitor.Core.Tiers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Page = Ixvitor.App.MainWindow.Page;
 
 namespace Ixvitor.App.ViewModels;
 
@@ -420,7 +419,7 @@ public sealed partial class MapsViewModel(
         try
         {
             // The inventory and tiers once for all maps.
-            NetworkInventory inventory = await _state.InventoryAsync(force: true);
+            NetworkInventory inventory = await _state.InventoryAsync(reload: true);
             IReadOnlyDictionary<int, TierAssignment> tiers = await _state.ClassifyAsync(inventory);
 
             foreach ((MapRow row, int index) in chosen.Select((r, i) => (r, i)))
@@ -491,7 +490,7 @@ public sealed partial class MapsViewModel(
                 n.IpAddress ?? "",
                 string.Join(" · ", new[] { n.Vendor, n.MachineType }.Where(s => !string.IsNullOrWhiteSpace(s))),
                 // The network map's classification; devices without one count as generic.
-                tiers.TryGetValue(n.NodeId, out TierAssignment t) ? t.Tier : Tier.Generic))
+                tiers.TryGetValue(n.NodeId, out TierAssignment t) ? t.Tier : Tier.Endpoint))
             .OrderBy(d => d.Tier).ThenBy(d => d.Name, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }

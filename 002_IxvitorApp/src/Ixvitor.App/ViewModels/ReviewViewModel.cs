@@ -33,7 +33,7 @@ public sealed partial class MatchRow : ObservableObject
 
     public bool IsMatched => Node is not null;
 
-    public ShapeMatch ToMatch() => new(Shape, Node, Node is null ? MatchMethod.Unresolved : MatchMethod.Manual, Confidence);
+    public ShapeMatch ToMatch() => new(Shape, Node, Node is null ? MatchMethod.None : MatchMethod.Manual, Confidence);
 
     private readonly NetworkNode? _original;
 

@@ -66,10 +66,18 @@ public static class MapDialogs
     }
 
     /// <summary>Devices on no map, and saving the list out as CSV.</summary>
-    public static async Task UnmappedAsync(MapsViewModel vm, bool networkOnly)
+    public static async Task UnmappedAsync(MapsViewModel vm, bool showNoIssues)
     {
         var all = await vm.UnmappedAsync();
-        var onlyNetwork = new CheckBox { Content = "Network devices only (no endpoints)", IsChecked = networkOnly, Margin = new Thickness(0, 0, 0, 8) };
+        if (all.Count == 0)
+        {
+            // Nothing to list: say so only where the person asked for the list.
+            if (showNoIssues)
+                await new MessageBox { Title = "Devices on no map", Content = "Every device is on a map.", CloseButtonText = "Close" }.ShowDialogAsync();
+            return;
+        }
+
+        var onlyNetwork = new CheckBox { Content = "Network devices only (no endpoints)", IsChecked = false, Margin = new Thickness(0, 0, 0, 8) };
         var grid = new DataGrid
         {
             AutoGenerateColumns = false, IsReadOnly = true, HeadersVisibility = DataGridHeadersVisibility.Column,
@@ -83,7 +91,7 @@ public static class MapDialogs
         var count = new TextBlock { Margin = new Thickness(0, 8, 0, 0), Opacity = 0.75, TextWrapping = TextWrapping.Wrap };
 
         IReadOnlyList<MapRow.UnmappedDevice> Shown() => onlyNetwork.IsChecked == true
-            ? all.Where(d => d.Tier != Tiers.Tier.Endpoint).ToList()
+            ? all.Where(d => d.Tier != Core.Tiers.Tier.Endpoint).ToList()
             : all;
 
         void Refresh()

@@ -215,7 +215,7 @@ public partial class PreviewPanelView : UserControl
 		if (picked < 2)
 		{
 			var leave = new MenuItem { Header = "Tidy up as…", IsEnabled = ws.Nodes.Count > 1 };
-			leave.Items.Add(Item("Rows", null, true, () => ws.TidyUpAs(LayoutStyle.Rows), "Tier rows; best with redundant uplinks and meshes"));
+			leave.Items.Add(Item("Rows", null, true, () => ws.TidyUpAs(LayoutStyle.Layered), "Tier rows; best with redundant uplinks and meshes"));
 			leave.Items.Add(Item("A tree", null, true, () => ws.TidyUpAs(LayoutStyle.Tree), "Each device centred over what hangs off it; best for chains of switches"));
 			leave.Items.Add(Item("A wheel", null, true, () => ws.TidyUpAs(LayoutStyle.Radial), "Core in the middle, a ring per row; best for one very wide campus"));
 			menu.Items.Add(leave);

@@ -109,6 +109,32 @@ public sealed partial class WritePanelViewModel : ObservableObject
 
     public string? WebSignInFailure => _state.Session.WebSignInFailure;
 
+    /// <summary>Signs in to the web console with this connection's login (none in the demo); remembers a console that worked and why one didn't.</summary>
+    private async Task<(IWebMaps? Web, string? Problem)> WebMapsAsync(string? webConsole)
+    {
+        var session = _state.Session;
+        if (session.Client is not SwisClient swis) return (null, "The demo has no web console.");
+        var address = string.IsNullOrWhiteSpace(webConsole) ? WebConsoleAddress() : webConsole.Trim();
+        if (!Uri.TryCreate(address, UriKind.Absolute, out var console))
+            return (null, $"\"{address}\" isn't a web address.");
+        var settings = LocalSettings.Load();
+        try
+        {
+            // The console usually serves the same certificate as the API; the one pinned at sign-in is trusted here too.
+            var web = await swis.SignInToWebConsoleAsync(console,
+                settings.TrustedCertificates.GetValueOrDefault(session.Address.ToString()));
+            settings.WebConsoles[session.Address.Host] = console.GetLeftPart(UriPartial.Authority);
+            settings.Save();
+            session.WebSignInFailure = null;
+            return (web, null);
+        }
+        catch (WebSignInException ex)
+        {
+            session.WebSignInFailure = ex.Message;
+            return (null, ex.Message);
+        }
+    }
+
     public async Task CreateMapAsync(string name, string? webConsole = null)
     {
         IsBusy = true;
@@ -303,8 +329,8 @@ public sealed partial class WritePanelViewModel : ObservableObject
 
     public static LinkMetricsChoice[] MetricsChoices { get; } =
     [
-        new(LinkMetrics.Unchanged, "Keep the map's current setting"),
-        new(LinkMetrics.ProblemsOnly, "Only when there's a problem (cleanest)"),
+        new(LinkMetrics.KeepCurrent, "Keep the map's current setting"),
+        new(LinkMetrics.OnlyWhenProblem, "Only when there's a problem (cleanest)"),
         new(LinkMetrics.Always, "Always"),
         new(LinkMetrics.Never, "Never"),
     ];

@@ -36,11 +36,11 @@ public sealed class MapCanvas : FrameworkElement
 
     private static readonly Dictionary<Tier, Color> TierColors = new()
     {
-        [Tier.L1] = Color.FromRgb(0xF4, 0x72, 0xB6),
-        [Tier.L2] = Color.FromRgb(0x2D, 0xD4, 0xBF),
-        [Tier.L3] = Color.FromRgb(0x60, 0xA5, 0xFA),
-        [Tier.L3Site] = Color.FromRgb(0xA7, 0x8B, 0xFA),
-        [Tier.CloudL4] = Color.FromRgb(0x94, 0xA3, 0xB8),
+        [Tier.Edge] = Color.FromRgb(0xF4, 0x72, 0xB6),
+        [Tier.Core] = Color.FromRgb(0x2D, 0xD4, 0xBF),
+        [Tier.Distribution] = Color.FromRgb(0x60, 0xA5, 0xFA),
+        [Tier.Access] = Color.FromRgb(0xA7, 0x8B, 0xFA),
+        [Tier.Endpoint] = Color.FromRgb(0x94, 0xA3, 0xB8),
     };
     public static readonly Color ParentColor = Color.FromRgb(0xFB, 0xBF, 0x24);
     public static readonly Color ChildColor = Color.FromRgb(0x38, 0xBD, 0xF8);
@@ -79,7 +79,7 @@ public sealed class MapCanvas : FrameworkElement
 
     private static ImageSource? HaloFor(DeviceHealth health)
     {
-        if (health is not (DeviceHealth.Down or DeviceHealth.Warning)) return null;
+        if (health is not (DeviceHealth.Down or DeviceHealth.Alert)) return null;
         if (Halos.TryGetValue(health, out var cached)) return cached;
         Color ring = health == DeviceHealth.Down ? Red : Amber;
         return Halos[health] = Bake(dc =>
@@ -94,7 +94,7 @@ public sealed class MapCanvas : FrameworkElement
 
         Brush fill = health switch
         {
-            DeviceHealth.Warning => new RadialGradientBrush(Color.FromRgb(0xFD, 0xE6, 0x8A), AmberDeep)
+            DeviceHealth.Alert => new RadialGradientBrush(Color.FromRgb(0xFD, 0xE6, 0x8A), AmberDeep)
                 { GradientOrigin = new Point(0.35, 0.3) },
             DeviceHealth.Down => new RadialGradientBrush(Color.FromRgb(0xFC, 0xA5, 0xA5), RedDeep)
                 { GradientOrigin = new Point(0.35, 0.3) },
@@ -104,7 +104,7 @@ public sealed class MapCanvas : FrameworkElement
         };
         Brush dot = health switch
         {
-            DeviceHealth.Warning => new SolidColorBrush(Color.FromRgb(0x45, 0x1A, 0x03)),
+            DeviceHealth.Alert => new SolidColorBrush(Color.FromRgb(0x45, 0x1A, 0x03)),
             DeviceHealth.Down => new SolidColorBrush(Color.FromRgb(0xFF, 0xF1, 0xF2)),
             DeviceHealth.Unknown => new SolidColorBrush(Color.FromRgb(0x6B, 0x72, 0x80)),
             _ => TierBrushes[tier].stroke,
@@ -309,7 +309,7 @@ public sealed class MapCanvas : FrameworkElement
             Brush dot = ws.HealthOf(n) switch
             {
                 DeviceHealth.Down => MiniDown,
-                DeviceHealth.Warning => MiniAlert,
+                DeviceHealth.Alert => MiniAlert,
                 _ => MiniDots[n.Tier],
             };
             // a few units wide, so a map of hundreds stays readable at this size
@@ -771,8 +771,8 @@ public sealed class MapCanvas : FrameworkElement
             return;
         var pens = PensFor(_sceneZoom);
         var byId = ws.Nodes.ToDictionary(n => n.NodeId);
-        var lines = ws.Links.Where(l => l.a == hover.NodeId || l.b == hover.NodeId)
-            .Select(l => byId.GetValueOrDefault(l.a == hover.NodeId ? l.b : l.a)).OfType<CanvasNode>()
+        var lines = ws.Links.Where(l => l.A == hover.NodeId || l.B == hover.NodeId)
+            .Select(l => byId.GetValueOrDefault(l.A == hover.NodeId ? l.B : l.A)).OfType<CanvasNode>()
             .Where(o => !ws.IsHidden(o)).ToList();  // a hidden neighbour keeps its line hidden
 
         foreach (var o in lines)
@@ -1007,7 +1007,7 @@ public sealed class MapCanvas : FrameworkElement
                 if (moved.Length < 4) return;
                 _dragMoved = true;
                 foreach (var (n, _, _) in _group) _moving.Add(n);
-                _focus.RenderOpen().Dispose();
+                _focus.RenderOpen().Close();
                 RenderScene();          // the map minus what is being carried — normal lines underneath
             }
             DragTo(p - _dragStartScreen);
@@ -1086,7 +1086,7 @@ public sealed class MapCanvas : FrameworkElement
     {
         _moving.Clear();
         _grabbed = null;
-        _drag.RenderOpen().Dispose();
+        _drag.RenderOpen().Close();
         ws.CommitMoves(_group, null);
     }
 

@@ -1,0 +1,34 @@
+using Ixvitor.Core.Maps;
+using Ixvitor.Core.Swis;
+
+namespace Ixvitor.App.Services;
+
+/// <summary>One sign-in: the client, where it points, and what the pages learn about the server on the way.</summary>
+public sealed class Session : IDisposable
+{
+    /// <param name="certificatePinned">The certificate was trusted by the user, not Windows; the client already pins it.</param>
+    public Session(ISwis client, ServerAddress address, bool certificatePinned)
+    {
+        Client = client;
+        Address = address;
+        Maps = new MapRepository(client);
+
+        // A real server stays read-only until the licence check says otherwise.
+        if (!IsDemo)
+            client.WritesBlockedBy = "Checking the license…";
+    }
+
+    public ISwis Client { get; }
+    public ServerAddress Address { get; }
+
+    public DateTime ConnectedAt { get; } = DateTime.Now;
+    public bool IsDemo => Client is DemoSwis;
+    public MapRepository Maps { get; }
+
+    public string? SolarWindsVersion { get; set; }
+
+    /// <summary>Why signing in to the web console failed, if it did (shown by the Write panel).</summary>
+    public string? WebSignInFailure { get; set; }
+
+    public void Dispose() => (Client as IDisposable)?.Dispose();
+}

@@ -7,11 +7,12 @@ namespace Ixvitor.App.Services;
 public sealed class Session : IDisposable
 {
     /// <param name="certificatePinned">The certificate was trusted by the user, not Windows; the client already pins it.</param>
-    public Session(ISwis client, ServerAddress address, bool certificatePinned)
+    /// <param name="backupFolder">Where map backups go; the user's Documents\Ixvitor\Backups unless given.</param>
+    public Session(ISwis client, ServerAddress address, bool certificatePinned, string? backupFolder = null)
     {
         Client = client;
         Address = address;
-        Maps = new MapRepository(client);
+        Maps = new MapRepository(client, backupFolder);
 
         // A real server stays read-only until the licence check says otherwise.
         if (!IsDemo)

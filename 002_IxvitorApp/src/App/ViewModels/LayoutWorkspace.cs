@@ -548,7 +548,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
         var result = AutoPlacer.PlaceWithRoom(
             Nodes.Select(n => new PlacedNode(n.NodeId, n.Opid, n.Label, n.X, n.Y, n.Tier)).ToList(),
             node, candidate.Label, candidate.Tier, _inventory!, null);
-        var byOpid = Nodes.ToDictionary(n => n.Opid);
+        var byOpid = Nodes.DistinctBy(n => n.Opid).ToDictionary(n => n.Opid);
         var shifted = result.Shifted
             .Where(s => byOpid.ContainsKey(s.Item1))
             .Select(s => (Node: byOpid[s.Item1], FromX: byOpid[s.Item1].X, FromY: byOpid[s.Item1].Y, ToX: s.Item2, ToY: s.Item3))
@@ -611,7 +611,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
         foreach (var n in Nodes) n.IsColliding = false;
         var collisions = OverlapChecker.Find(
             Nodes.Select(n => new PlacedItem(n.Opid, n.Label, n.X, n.Y)).ToList(), 12);
-        var byOpid = Nodes.ToDictionary(n => n.Opid);
+        var byOpid = Nodes.DistinctBy(n => n.Opid).ToDictionary(n => n.Opid);
         foreach (var c in collisions)
         {
             byOpid[c.A.Opid].IsColliding = true;

@@ -43,13 +43,12 @@ public static class CompatibilityGate
     /// Called before a write. True: go ahead (pair confirmed, already acknowledged, or the user said
     /// continue). False: the user backed out.
     /// </summary>
-    public static async Task<bool> BeforeWriteAsync(Session session, MapSummary map)
-    {
-        if (session.IsDemo)
-        {
-            return true; // demo tour: nothing real gets written
-        }
+    // Split so the demo path names no WPF type (the tests run it where WPF can't load).
+    public static Task<bool> BeforeWriteAsync(Session session, MapSummary map) =>
+        session.IsDemo ? Task.FromResult(true) : AskBeforeWriteAsync(session, map); // demo tour: nothing real gets written
 
+    private static async Task<bool> AskBeforeWriteAsync(Session session, MapSummary map)
+    {
         var (sw, format) = await ReadAsync(session, map);
         if (Compatibility.IsConfirmed(sw, format) || Acknowledged.Contains(Key(sw, format)))
         {
@@ -85,13 +84,11 @@ public static class CompatibilityGate
     /// the prompt off - the automatic reporting is off then too.
     /// </summary>
     /// <param name="action">What was done, which goes in the report ("Mark Up", "Map Build").</param>
-    public static async Task AfterWriteAsync(Session session, MapSummary map, string action)
-    {
-        if (session.IsDemo || !LocalSettings.Load().AskCompatibility)
-        {
-            return;
-        }
+    public static Task AfterWriteAsync(Session session, MapSummary map, string action) =>
+        session.IsDemo || !LocalSettings.Load().AskCompatibility ? Task.CompletedTask : AskAfterWriteAsync(session, map, action);
 
+    private static async Task AskAfterWriteAsync(Session session, MapSummary map, string action)
+    {
         var (sw, format) = await ReadAsync(session, map);
         if (Compatibility.IsConfirmed(sw, format) || !Asked.Add(Key(sw, format)))
         {
@@ -146,12 +143,13 @@ public static class CompatibilityGate
 
 /// <summary>One anonymous answer to "did it work?": versions, format and yes or no, nothing about the network.</summary>
 public sealed record CompatibilityReport(string IxvitorVersion, string? SolarWindsVersion, string? MapFormat,
-    string Action, bool Worked, string InstallId, DateTimeOffset SentAt);
+    string Action, bool Worked, string? InstallId, DateTimeOffset SentAt);
 
 /// <summary>Sends the answers to Cydevex Software. Best effort: a report that can't be sent is only logged.</summary>
 public static class CompatibilityReporter
 {
-    public static string Url { get; set; } = "https://cydevexsoftware.example/compatibility";
+    // Beside revoked.json on the vendor's site.
+    private const string Url = "https://cydevexsoftware.example/compatibility";
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
 

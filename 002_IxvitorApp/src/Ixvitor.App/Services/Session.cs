@@ -1,3 +1,4 @@
+using Ixvitor.Core.Licensing;
 using Ixvitor.Core.Maps;
 using Ixvitor.Core.Swis;
 
@@ -30,6 +31,16 @@ public sealed class Session : IDisposable
 
     /// <summary>Why signing in to the web console failed, if it did (shown by the Write panel).</summary>
     public string? WebSignInFailure { get; set; }
+
+    /// <summary>Writes follow the licence on a real connection, and in the demo only when it asks for one.
+    /// Only Full opens them; a check that couldn't identify the server (null) keeps them shut with <paramref name="problem"/>.</summary>
+    public void ApplyLicense(LicenseStatus? status, string? problem)
+    {
+        if (IsDemo && !DemoMode.RequireLicense) return;
+        Client.WritesBlockedBy = status is null
+            ? problem ?? "The license couldn't be checked for this server."
+            : status.Mode == LicenseMode.Full ? null : status.ReadOnlyReason;
+    }
 
     public void Dispose() => (Client as IDisposable)?.Dispose();
 }

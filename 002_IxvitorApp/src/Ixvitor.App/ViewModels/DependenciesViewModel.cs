@@ -129,7 +129,7 @@ public sealed partial class DependenciesViewModel : ObservableObject
 
             var pollers = await DependencyPlanner.PollerIpsAsync(_state.Session.Client);
             var def = DependencyPlanner.DefaultRoot(_inventory, _tiers, pollers);
-            Root = Roots.FirstOrDefault(r => r.NodeId == def?.NodeId);
+            Root = Roots.FirstOrDefault(r => r.NodeId == (Root ?? def)?.NodeId);   // a reload after a write keeps the chosen root
             Replan();
         }
         catch (Exception e) when (e is SwisConnectionException or SwisRequestException)
@@ -210,7 +210,9 @@ public sealed partial class DependenciesViewModel : ObservableObject
         {
             IsBusy = false;
         }
+        var error = Error;
         await LoadAsync();
+        Error = error ?? Error;
         Result = message;
     }
 
@@ -243,7 +245,9 @@ public sealed partial class DependenciesViewModel : ObservableObject
             IsBusy = false;
         }
         var result = Result;
+        var error = Error;
         await LoadAsync();
+        Error = error ?? Error;
         Result = result;
     }
 
@@ -265,7 +269,9 @@ public sealed partial class DependenciesViewModel : ObservableObject
             IsBusy = false;
         }
         var result = Result;
+        var error = Error;
         await LoadAsync();
+        Error = error ?? Error;
         Result = result;
     }
 }

@@ -111,7 +111,7 @@ public sealed partial class LoginViewModel : ObservableObject
             if (passwordIsSaved && ex is SwisAuthException)
             {
                 // A password that no longer works must not be replayed on every start.
-                CredentialStore.Delete(Server);
+                CredentialStore.Delete(Server.Trim());
                 Error += " The saved password was removed; type it again.";
                 AppLog.Instance.Warning(Source, "The saved password was rejected and has been removed.");
             }
@@ -141,7 +141,7 @@ public sealed partial class LoginViewModel : ObservableObject
                 CredentialStore.Delete(_settings.Server);
             }
         }
-        catch (Win32Exception ex)
+        catch (Exception ex) when (ex is Win32Exception or DllNotFoundException) // no Credential Manager off Windows
         {
             AppLog.Instance.Warning(Source, $"Couldn't save the login in Windows Credential Manager ({ex.Message}).");
         }

@@ -113,12 +113,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void ApplyLicense(LicenseStatus? status)
     {
         FreeUse.Update(status);
-        if (!Session.IsDemo || DemoMode.RequireLicense)
-        {
-            Session.Client.WritesBlockedBy = status is null
-                ? License.Error ?? "The license couldn't be checked for this server."
-                : status.Mode == LicenseMode.Full ? null : status.ReadOnlyReason;
-        }
+        Session.ApplyLicense(status, License.Error);
 
         StatusLine = status?.Message ?? License.Error;
         IsLocked = status?.Mode == LicenseMode.Locked;

@@ -713,7 +713,7 @@ public sealed partial class MapEditorViewModel : ObservableObject
             .ToDictionary(n => n.Uri!, n => n.NodeId, StringComparer.OrdinalIgnoreCase)
             ?? [];
         var withParents = Details.Dependencies.Select(d =>
-                byUri.GetValueOrDefault(d.ChildUri)).Where(id => id > 0)
+                byUri.GetValueOrDefault(d.ChildUri ?? "")).Where(id => id > 0)
             .ToHashSet();
         var noLinks = nodes.Where(n => n.NodeId > 0 && !linked.Contains(n.NodeId)).ToList();
         if (noLinks.Count > 0)

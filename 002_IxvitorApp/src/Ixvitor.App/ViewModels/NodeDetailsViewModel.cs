@@ -187,7 +187,7 @@ public sealed partial class NodeDetailsViewModel : ObservableObject
             var children = _dependencies.Where(d => SameUri(d.ParentUri, Device.Uri)).ToList();
 
             var related = parents.Select(d => d.ParentUri).Concat(children.Select(d => d.ChildUri))
-                .Select(u => byUri.GetValueOrDefault(u)?.NodeId ?? 0);
+                .Select(u => byUri.GetValueOrDefault(u ?? "")?.NodeId ?? 0);
             var statuses = await NodeHealthReader.StatusesAsync(_swis, related.Append(Device.NodeId), cts.Token);
             var hardware = await NodeHealthReader.HardwareAsync(_swis, Device.NodeId, cts.Token);
             if (cts.IsCancellationRequested) return;
@@ -209,8 +209,8 @@ public sealed partial class NodeDetailsViewModel : ObservableObject
                 DependedOnBy.Add(Row(d, d.ChildUri, byUri, statuses));
 
             RelatedChanged?.Invoke(
-                parents.Select(d => byUri.GetValueOrDefault(d.ParentUri)?.NodeId).OfType<int>().ToList(),
-                children.Select(d => byUri.GetValueOrDefault(d.ChildUri)?.NodeId).OfType<int>().ToList());
+                parents.Select(d => byUri.GetValueOrDefault(d.ParentUri ?? "")?.NodeId).OfType<int>().ToList(),
+                children.Select(d => byUri.GetValueOrDefault(d.ChildUri ?? "")?.NodeId).OfType<int>().ToList());
 
             var taken = parents.Select(d => d.ParentUri).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var n in _inventory.Nodes
@@ -358,9 +358,9 @@ public sealed partial class NodeDetailsViewModel : ObservableObject
             : d.Description?.StartsWith("Set manually in Ixvitor", StringComparison.Ordinal) == true
                 ? "Manual (Ixvitor)" : "Manual";
 
-        return byUri.TryGetValue(otherUri, out var node)
+        return byUri.TryGetValue(otherUri ?? "", out var node)
             ? new LinkedDeviceRow(node.Caption, who, statuses.GetValueOrDefault(node.NodeId), _onMap.Contains(node.Opid), d)
-            : new LinkedDeviceRow(DescribeUri(otherUri), who, null, false, d);
+            : new LinkedDeviceRow(DescribeUri(otherUri ?? ""), who, null, false, d);
     }
 
     /// <summary>

@@ -77,6 +77,9 @@ public sealed partial class VisioViewModel : ObservableObject
         try
         {
             _pages = DrawingReader.Read(path);
+            // A new drawing starts over: the last one's matches and step don't apply to it.
+            Rows.Clear();
+            Step = VisioStep.File;
             FileName = Path.GetFileName(path);
             PageNames.Clear();
             foreach (var p in _pages) PageNames.Add($"{p.Name}  ({p.Shapes.Count} shapes)");

@@ -267,6 +267,50 @@ public sealed partial class WritePanelViewModel : ObservableObject
         }
     }
 
+    /// <summary>Writes the layout to the chosen map (backed up first), then the planned dependencies and the tag that keeps the map current.</summary>
+    [RelayCommand]
+    private async Task WriteAsync()
+    {
+        var map = SelectedMap;
+        if (map is null || !await CompatibilityGate.BeforeWriteAsync(_state.Session, map)) return;
+
+        IsBusy = true;
+        Error = null;
+        Result = null;
+        string done;
+        try
+        {
+            var inventory = await _state.InventoryAsync();
+            var (backup, plan) = await MapWriter.WriteAsync(_state.Session.Maps, map, _workspace.ToPlacements(), RemoveOthers,
+                false, LabelFor(inventory), metrics: SelectedMetrics.Value);
+            BackupPath = backup;
+            done = $"Wrote \"{map.DisplayName}\" ({plan.Summary}).";
+            if (DependenciesToDo)
+            {
+                var (created, removed) = await DependencySync.ApplyAsync(_state.Session.Client, DependencyPlan!);
+                done += $" Dependencies: {created} created, {removed} removed.";
+            }
+            done += " " + await TagAsync(map);
+            done = done.TrimEnd() + " Refresh the map in SolarWinds to see it.";
+            Result = done;
+        }
+        catch (Exception ex) when (ex is SwisConnectionException or SwisRequestException or MapNotFoundException
+                                     or System.IO.InvalidDataException or MapWriteRefusedException or System.IO.IOException)
+        {
+            Error = ex.Message;
+            AppLog.Instance.Error(Source, ex.Message);
+            return;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+
+        await CompatibilityGate.AfterWriteAsync(_state.Session, map, "Map Build");
+        await RefreshPlanAsync();
+        Result = done; // the fresh plan clears it
+    }
+
     partial void OnSelectedMapChanged(MapSummary? value)
     {
         ConfirmName = "";

@@ -196,6 +196,20 @@ public sealed class DemoSwis : ISwis
         (2, 3, false),
     };
 
+    // The dependencies as they stand: the list above, then whatever
+    // Create, Update and Delete change, so a write reads back.
+    private readonly List<JsonObject> _dependencies = DemoDependencies.Select(d => new JsonObject
+    {
+        ["Name"] = $"dep {d.Parent}-{d.Child}",
+        ["ParentUri"] = NodeUri(d.Parent),
+        ["ChildUri"] = NodeUri(d.Child),
+        ["AutoManaged"] = false,
+        ["Description"] = d.Auto
+            ? "Created by Ixvitor on 2026-10-09"
+            : "added by hand",
+        ["Uri"] = $"swis://demo.local/Orion/Orion.Dependencies/DependencyId={d.Parent * 100 + d.Child}",
+    }).ToList();
+
     private JsonObject ProjectRow(string pid) => new()
     {
         ["ProjectID"] = pid,
@@ -427,17 +441,7 @@ public sealed class DemoSwis : ISwis
 
         if (swql.Contains("Orion.Dependencies"))
         {
-            return DemoDependencies.Select(d => new JsonObject
-            {
-                ["Name"] = $"dep {d.Parent}-{d.Child}",
-                ["ParentUri"] = NodeUri(d.Parent),
-                ["ChildUri"] = NodeUri(d.Child),
-                ["AutoManaged"] = false,
-                ["Description"] = d.Auto
-                    ? "Created by Ixvitor on 2026-10-09"
-                    : "added by hand",
-                ["Uri"] = $"swis://demo.local/Orion/Orion.Dependencies/DependencyId={d.Parent * 100 + d.Child}",
-            }).ToList();
+            return _dependencies.Select(d => d.DeepClone().AsObject()).ToList();
         }
 
         // Management IP: node 101 answers with 192.0.2.250.
@@ -855,6 +859,13 @@ public sealed class DemoSwis : ISwis
 
         await Task.Delay(400, ct);
 
+        if (_dependencies.Find(d => (string?)d["Uri"] == uri) is { } dependency)
+        {
+            foreach (var (name, value) in properties)
+                dependency[name] = JsonSerializer.SerializeToNode(value);
+            return;
+        }
+
         // The project id is the last part of the URI; the description
         // is kept alongside the data.
         var pid = uri[(uri.LastIndexOf('=') + 1)..];
@@ -874,6 +885,16 @@ public sealed class DemoSwis : ISwis
         EnsureWritable($"CREATE {entity}");
 
         await Task.Delay(150, ct);
+
+        if (entity == "Orion.Dependencies")
+        {
+            var uri = $"swis://demo.local/Orion/Orion.Dependencies/DependencyId={Guid.NewGuid():N}";
+            var dependency = new JsonObject { ["AutoManaged"] = false, ["Uri"] = uri };
+            foreach (var (name, value) in properties)
+                dependency[name] = JsonSerializer.SerializeToNode(value);
+            _dependencies.Add(dependency);
+            return uri;
+        }
 
         if (entity == "Orion.Maps.Graphs")
         {
@@ -898,6 +919,8 @@ public sealed class DemoSwis : ISwis
     public Task DeleteAsync(string uri, CancellationToken ct = default)
     {
         EnsureWritable($"DELETE {uri}");
+
+        _dependencies.RemoveAll(d => (string?)d["Uri"] == uri);
 
         return Task.Delay(150, ct);
     }

@@ -1,6 +1,7 @@
 using Ixvitor.App.Services;
 using Ixvitor.App.ViewModels;
 using Ixvitor.Core.Health;
+using Ixvitor.Core.Layout;
 using Ixvitor.Core.Swis;
 using Xunit;
 
@@ -66,7 +67,7 @@ public class MapEditorTests : IDisposable
 
         Assert.True(File.Exists(editor.BackupPath));
         Assert.StartsWith(_backups, editor.BackupPath);
-        Assert.Contains(Node(await Open(), 5).Label, "core-sw-02.example.net");
+        Assert.Equal("core-sw-02.example.net", Node(await Open(), 5).Label);
     }
 
     [Fact]
@@ -145,5 +146,18 @@ public class MapEditorTests : IDisposable
 
         Assert.False(editor.Workspace.IsHidden(Node(editor, 9)));
         Assert.True(editor.Workspace.IsHidden(Node(editor, 4)));
+    }
+
+    // A map can hold one device twice; the overlap check keys nodes by opid.
+    [Fact]
+    public async Task A_device_held_twice_is_checked_for_overlaps()
+    {
+        var inventory = await _state.InventoryAsync();
+        var workspace = new LayoutWorkspace();
+        var held = inventory.ById[4];
+
+        workspace.Load(inventory, [new(4, held.Opid, held.Caption, 0, 0), new(4, held.Opid, held.Caption, 0, 0)], null);
+
+        Assert.Equal(1, workspace.CollisionCount);
     }
 }

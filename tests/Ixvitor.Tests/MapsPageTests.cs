@@ -61,6 +61,7 @@ public class MapsPageTests
         await Scan("Lab Rack");
         var chosen = (await _maps.OutdatedAsync()).Where(r => r.DisplayName is "Lab Rack" or "Ixvitor Test Map").ToList();
         var missing = chosen.ToDictionary(r => r.Map.ProjectId, r => r.Freshness!.Missing.Select(n => n.Opid).ToList());
+        _maps.SelectedRow = chosen[0];                               // a selection's reload once cleared the notice
 
         await _maps.UpdateAllAsync(chosen);
         await _maps.OutdatedAsync();

@@ -101,7 +101,7 @@ public static partial class AutoPlacer
         IReadOnlyList<PlacedNode> onMap, NetworkNode node, string label, Tier tier,
         NetworkInventory inventory, LayoutOptions options)
     {
-        var byId = onMap.ToDictionary(n => n.NodeId);
+        var byId = onMap.DistinctBy(n => n.NodeId).ToDictionary(n => n.NodeId);
         var neighbours = inventory.Neighbors(node.NodeId)
             .Select(id => byId.GetValueOrDefault(id)).OfType<PlacedNode>().ToList();
         var sameTier = onMap.Where(n => n.Tier == tier).ToList();

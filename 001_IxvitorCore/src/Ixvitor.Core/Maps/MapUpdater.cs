@@ -41,7 +41,7 @@ public static class MapUpdater
                 : new PlacedNode(unknown--, d.Opid, string.IsNullOrWhiteSpace(d.DisplayName) ? d.Opid : d.DisplayName, d.X, d.Y, Tier.Access))
             .ToList();
 
-        var original = onMap.ToDictionary(n => n.Opid, n => (n.X, n.Y));
+        var original = onMap.DistinctBy(n => n.Opid).ToDictionary(n => n.Opid, n => (n.X, n.Y));
 
         var shifted = new HashSet<string>();
         foreach (var node in add.Where(n => !onMap.Any(m => m.NodeId == n.NodeId))

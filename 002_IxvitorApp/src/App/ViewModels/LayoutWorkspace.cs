@@ -632,7 +632,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
     {
         // Clear the overlaps first, then lift devices off the lines they sit on.
         var arranged = LayoutEngine.Resolve(ToPlacements(), 50);
-        var fixedUp = LinkClearance.Fix(arranged, Links, null, 4, 10, 4, 1, false).ToDictionary(p => p.Opid);
+        var fixedUp = LinkClearance.Fix(arranged, Links, null, 4, 10, 4, 1, false).DistinctBy(p => p.Opid).ToDictionary(p => p.Opid);
         // One gesture, so a single undo puts everything back.
         var before = Nodes.Select(n => (n, n.X, n.Y)).ToList();
         CommitMoves(before, Nodes.Select(n => (n, fixedUp[n.Opid].X, fixedUp[n.Opid].Y)).ToList());

@@ -454,7 +454,7 @@ public sealed partial class MapEditorViewModel : ObservableObject
                     ? new Placement(node.NodeId, d.Opid, node.Caption, d.X, d.Y)
                     : new Placement(unknownId--, d.Opid, MapNames.Fallback(d), d.X, d.Y))
                 .ToList();
-            _saved = placements.ToDictionary(p => p.Opid, p => (p.X, p.Y));
+            _saved = placements.DistinctBy(p => p.Opid).ToDictionary(p => p.Opid, p => (p.X, p.Y));
 
             // The devices on the map are tiered among themselves; devices
             // added later are tiered by where they sit in the whole network.

@@ -462,6 +462,7 @@ public sealed partial class MapsViewModel(
             UpdateProgress = null;
         }
 
+        await RefreshAsync();
         if (done.Count > 0)
         {
             Notice = $"Updated {done.Count} map(s). {string.Join(" · ", done)}. Each was backed up first.";
@@ -470,7 +471,6 @@ public sealed partial class MapsViewModel(
         {
             Error = "Not updated: " + string.Join("; ", failed);
         }
-        await RefreshAsync();
         if (firstWritten is not null)
         {
             await CompatibilityGate.AfterWriteAsync(_state.Session, firstWritten, "update all maps");

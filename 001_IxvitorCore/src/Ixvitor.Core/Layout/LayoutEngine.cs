@@ -86,7 +86,8 @@ public static class LayoutEngine
         var rows = net.Flat(net.Rows(net.Columns()));
         if (!net.IsForest) return rows;
         var tree = net.Tree();
-        return Shape(tree) <= 0 || Shape(tree) <= Math.Abs(Shape(rows)) ? tree : rows;
+        var treeShape = Shape(tree);
+        return treeShape <= 0 || treeShape <= Math.Abs(Shape(rows)) ? tree : rows;
 
         // Log of width to height over the wanted aspect: 0 is on target, above it too wide.
         double Shape(Dictionary<int, (double X, double Y)> at) => Math.Log(

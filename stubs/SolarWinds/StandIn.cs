@@ -97,7 +97,9 @@ public sealed class StandIn : IAsyncDisposable
         app.MapPost(Api + "/Query", async (HttpContext context) =>
         {
             var body = await BodyAsync(context);
-            var rows = await demo.QueryAsync((string)body["query"]!, Parameters(body["parameters"]));
+            // No parameters go to DemoSwis as null, as the app's own calls hand them.
+            var parameters = body["parameters"] is JsonObject { Count: > 0 } given ? Parameters(given) : null;
+            var rows = await demo.QueryAsync((string)body["query"]!, parameters);
             return Results.Text("{\"results\":[" + string.Join(",", rows.Select(r => r.ToJsonString())) + "]}", "application/json");
         });
         app.MapPost(Api + "/Create/{entity}", async (string entity, HttpContext context) =>

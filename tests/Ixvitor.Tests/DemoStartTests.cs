@@ -27,7 +27,9 @@ public class DemoStartTests
         await overview.RefreshAsync();
 
         Assert.Contains("demo", overview.Version);
-        Assert.True(int.Parse(overview.Nodes, System.Globalization.NumberStyles.AllowThousands) > 0);
+        var inventory = await state.InventoryAsync();
+        Assert.Equal(inventory.Nodes.Count.ToString("N0"), overview.Nodes);
+        Assert.Equal(inventory.Links.Count.ToString("N0"), overview.Links);
         Assert.True(int.Parse(overview.Maps, System.Globalization.NumberStyles.AllowThousands) > 0);
         Assert.Equal(overview.Version, session.SolarWindsVersion);
     }

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using Ixvitor.App.Services;
 using Ixvitor.App.ViewModels;
 using Ixvitor.Core.Licensing;
+using Ixvitor.Core.Swis;
 using SolarWinds;
 using Xunit;
 
@@ -33,6 +34,7 @@ public class SolarWindsStandInTests
         Assert.Equal(LoginOutcome.Success, outcome);
         var inventory = await new AppState(login.Session!).InventoryAsync();
         Assert.Contains(inventory.Nodes, n => n.Caption == "core-sw-01.example.net");
+        Assert.Equal(new AccountRights(true, true), await AccountRights.ReadAsync(login.Session!.Client));
     }
 
     [Fact]

@@ -360,11 +360,11 @@ public sealed class DemoSwis : ISwis
 
         if (swql.Contains("COUNT(NodeID)"))
         {
-            return [new JsonObject { ["N"] = 42 }];
+            return [new JsonObject { ["N"] = DemoNodes.Length }];
         }
         if (swql.Contains("COUNT(SrcNodeID)"))
         {
-            return [new JsonObject { ["N"] = 57 }];
+            return [new JsonObject { ["N"] = DemoLinks.Length }];
         }
         if (swql.Contains("COUNT(ProjectID)"))
         {

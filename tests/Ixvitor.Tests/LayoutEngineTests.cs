@@ -33,12 +33,14 @@ public class LayoutEngineTests
         Assert.All(ps, p => Assert.Equal(inv.ById[p.NodeId].ShortName, p.Label));
         Assert.All(ps, p => Assert.True(p.X % LabelMetrics.Grid == 0 && p.Y % LabelMetrics.Grid == 0));
         Assert.Empty(OverlapChecker.Find(ps.Select(Item).ToList(), 12));
-        // Rows run down the page; the wheel's rings run outward from the edge device in the middle.
-        var centre = ps.Single(p => p.NodeId == 1);
+        // Rows run down the page; the wheel's rings run outward from the core devices in the middle, the other tiers in order.
+        var cores = ps.Where(p => tiers[p.NodeId].Tier == Tier.Core).ToList();
+        var (x, y) = (cores.Average(p => p.X), cores.Average(p => p.Y));
         Func<Placement, double> depth = style == LayoutStyle.Radial
-            ? p => Math.Sqrt(Math.Pow(p.X - centre.X, 2) + Math.Pow(p.Y - centre.Y, 2))
+            ? p => Math.Sqrt(Math.Pow(p.X - x, 2) + Math.Pow(p.Y - y, 2))
             : p => p.Y;
-        var byTier = ps.GroupBy(p => tiers[p.NodeId].Tier).OrderBy(g => g.Key).ToList();
+        var byTier = ps.GroupBy(p => tiers[p.NodeId].Tier)
+            .OrderBy(g => style == LayoutStyle.Radial && g.Key == Tier.Core ? -1 : (int)g.Key).ToList();
         Assert.Equal(5, byTier.Count);
         for (int t = 1; t < byTier.Count; t++)
             Assert.True(byTier[t].Min(depth) > byTier[t - 1].Max(depth), $"{byTier[t].Key} is not below {byTier[t - 1].Key}");

@@ -148,7 +148,7 @@ public class MapEditorTests : IDisposable
         Assert.True(editor.Workspace.IsHidden(Node(editor, 4)));
     }
 
-    // A map can hold one device twice; the overlap check keys nodes by opid.
+    // A map can hold one device twice; the overlap check keys nodes by opid, tidying up by node id.
     [Fact]
     public async Task A_device_held_twice_is_checked_for_overlaps()
     {
@@ -159,5 +159,7 @@ public class MapEditorTests : IDisposable
         workspace.Load(inventory, [new(4, held.Opid, held.Caption, 0, 0), new(4, held.Opid, held.Caption, 0, 0)], null);
 
         Assert.Equal(1, workspace.CollisionCount);
+        workspace.TidyUp();
+        Assert.Equal(workspace.Nodes[0].X, workspace.Nodes[1].X);
     }
 }

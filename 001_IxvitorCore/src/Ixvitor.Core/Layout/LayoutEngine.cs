@@ -280,10 +280,11 @@ public static class LayoutEngine
             return at;
         }
 
-        /// <summary>Radial: the top row in the middle, each further row a ring around it, wide
-        /// enough that neighbours on it clear each other whichever way the ring runs there.</summary>
+        /// <summary>Radial: the Core row in the middle (the top row when there is none), each other row
+        /// in order a ring around it, wide enough that neighbours on it clear each other whichever way the ring runs there.</summary>
         public Dictionary<int, (double X, double Y)> Wheel(List<(Tier Tier, List<int> Ids)> rows)
         {
+            rows = [.. rows.Where(r => r.Tier == Tier.Core), .. rows.Where(r => r.Tier != Tier.Core)];
             var at = new Dictionary<int, (double, double)>();
             double radius = 0;
             for (int r = 0; r < rows.Count; r++)

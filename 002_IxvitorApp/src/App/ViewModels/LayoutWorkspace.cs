@@ -656,7 +656,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
         var ids = pool.Select(n => n.NodeId).ToHashSet();
         var subset = new NetworkInventory(
             _inventory.Nodes.Where(n => ids.Contains(n.NodeId)), _inventory.Links);
-        var tierMap = pool.ToDictionary(n => n.NodeId,
+        var tierMap = pool.DistinctBy(n => n.NodeId).ToDictionary(n => n.NodeId,
             n => new TierAssignment(n.NodeId, n.Tier, n.Reason));
         var arranged = LayoutEngine.Arrange(subset, tierMap, new LayoutOptions { Style = style });
         var byId = arranged.ToDictionary(p => p.NodeId);

@@ -123,13 +123,14 @@ public sealed partial class DependenciesViewModel : ObservableObject
                          + "manual (hand-picked parents) and are left alone.";
             AutoManagedWarning = mine > 0;
 
+            var chosen = Root?.NodeId;   // clearing the ComboBox's items sets Root to null
             Roots.Clear();
             foreach (var n in _inventory.Nodes.Where(n => _inventory.Degree(n.NodeId) > 0))
                 Roots.Add(n);
 
             var pollers = await DependencyPlanner.PollerIpsAsync(_state.Session.Client);
             var def = DependencyPlanner.DefaultRoot(_inventory, _tiers, pollers);
-            Root = Roots.FirstOrDefault(r => r.NodeId == (Root ?? def)?.NodeId);   // a reload after a write keeps the chosen root
+            Root = Roots.FirstOrDefault(r => r.NodeId == (chosen ?? def?.NodeId));   // a reload after a write keeps the chosen root
             Replan();
         }
         catch (Exception e) when (e is SwisConnectionException or SwisRequestException)

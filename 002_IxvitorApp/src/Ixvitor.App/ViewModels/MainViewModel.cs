@@ -23,7 +23,12 @@ public sealed partial class MainViewModel : ObservableObject
         State = new AppState(session);
         Maps = new MapsViewModel(State,
             map => new MapEditorWindow(new MapEditorViewModel(State, map)).Show(),
-            map => new BackupsWindow(new BackupsViewModel(session, map, State.Rights.MapsNote)).Show(),
+            map =>
+            {
+                var backups = new BackupsViewModel(session, map, State.Rights.MapsNote);
+                backups.Restored += () => _ = Maps.RefreshAsync();   // a restore changes the map: the page's reused results are stale
+                new BackupsWindow(backups).Show();
+            },
             Navigate);
         Overview = new OverviewViewModel(session, Navigate, Maps);
         Build = new BuildViewModel(State);

@@ -126,11 +126,13 @@ public sealed partial class WritePanelViewModel : ObservableObject
             settings.WebConsoles[session.Address.Host] = console.GetLeftPart(UriPartial.Authority);
             settings.Save();
             session.WebSignInFailure = null;
+            OnPropertyChanged(nameof(WebSignInFailure));
             return (web, null);
         }
         catch (WebSignInException ex)
         {
             session.WebSignInFailure = ex.Message;
+            OnPropertyChanged(nameof(WebSignInFailure));
             return (null, ex.Message);
         }
     }

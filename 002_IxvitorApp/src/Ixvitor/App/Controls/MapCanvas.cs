@@ -658,7 +658,7 @@ public sealed class MapCanvas : FrameworkElement
         if (_moving.Count > 0 && Workspace is { } ws)
         {
             var pens = PensFor(_sceneZoom);
-            var byId = ws.Nodes.ToDictionary(n => n.NodeId);
+            var byId = ws.Nodes.DistinctBy(n => n.NodeId).ToDictionary(n => n.NodeId);
             bool showText = FontSize * _sceneZoom >= MinReadableText;
             var movingIds = _moving.Select(n => n.NodeId).ToHashSet();
             foreach (var (a, b) in ws.Links)
@@ -712,7 +712,7 @@ public sealed class MapCanvas : FrameworkElement
         // The site boxes go under everything, with the site's name in their corner.
         var titleSize = forExport ? FontSize + 3 : Math.Max(FontSize * 1.15, 13 / Math.Max(_sceneZoom, 0.01));
         DrawSiteBoxes(dc, ws, pens, titleSize);
-        var byId = ws.Nodes.ToDictionary(n => n.NodeId);
+        var byId = ws.Nodes.DistinctBy(n => n.NodeId).ToDictionary(n => n.NodeId);
         foreach (var (a, b) in ws.LoopLinks)
             if (byId.TryGetValue(a, out var na) && byId.TryGetValue(b, out var nb) && !ws.IsHidden(na) && !ws.IsHidden(nb))
                 dc.DrawLine(pens.LoopGlow, new Point(na.X, na.Y), new Point(nb.X, nb.Y));
@@ -770,7 +770,7 @@ public sealed class MapCanvas : FrameworkElement
         if (hover is null || Workspace is not { } ws || _moving.Count > 0 || ws.IsHidden(hover) || double.IsNaN(_sceneZoom))
             return;
         var pens = PensFor(_sceneZoom);
-        var byId = ws.Nodes.ToDictionary(n => n.NodeId);
+        var byId = ws.Nodes.DistinctBy(n => n.NodeId).ToDictionary(n => n.NodeId);
         var lines = ws.Links.Where(l => l.A == hover.NodeId || l.B == hover.NodeId)
             .Select(l => byId.GetValueOrDefault(l.A == hover.NodeId ? l.B : l.A)).OfType<CanvasNode>()
             .Where(o => !ws.IsHidden(o)).ToList();  // a hidden neighbour keeps its line hidden

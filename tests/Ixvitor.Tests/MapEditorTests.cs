@@ -70,6 +70,15 @@ public class MapEditorTests : IDisposable
         Assert.Equal("core-sw-02.example.net", Node(await Open(), 5).Label);
     }
 
+    // Two editors on one session find where the events are kept at the same time.
+    [Fact]
+    public async Task Two_maps_opened_at_once_read_their_events_from_one_source_each()
+    {
+        var editors = await Task.WhenAll(Open(), Open());
+
+        Assert.All(editors, e => Assert.Contains("(Orion.OLM.LogEntry),", e.Workspace.EventsNote));
+    }
+
     [Fact]
     public async Task A_device_removed_and_saved_is_gone_from_the_next_load()
     {

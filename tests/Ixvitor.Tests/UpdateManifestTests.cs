@@ -26,4 +26,17 @@ public class UpdateManifestTests
 
         Assert.Equal(trusted, read == manifest);
     }
+
+    [Fact]
+    public void A_manifest_whose_version_has_two_parts_is_read_and_written_back()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var json = new UpdateManifest(new Version(1, 2, 0), new Uri($"https://{UpdateManifest.DownloadHost}/ixvitor-1.2.exe"),
+            new string('a', 64), 1000, "Fixes", new DateTime(2025, 6, 1, 0, 0, 0, DateTimeKind.Utc)).ToJson();
+        json["version"] = "1.2";
+
+        var read = UpdateManifest.TryRead(SignedEnvelope.Sign(key, json).ToText(), new Dictionary<string, ECDsa> { [UpdateManifest.KeyId] = key });
+
+        Assert.Equal("1.2.0", (string?)read!.ToJson()["version"]);
+    }
 }

@@ -155,7 +155,7 @@ public static class LiveReader
             {
                 names[Json.Int(i["InterfaceID"])] = [.. new[] { i["Name"]?.ToString(), i["Caption"]?.ToString() }
                     .Where(x => !string.IsNullOrWhiteSpace(x))
-                    .Select(x => x!.Split('·', '-', ' ')[0].Trim())
+                    .Select(x => x!.Split(' ')[0].Split('·')[^1].Trim())
                     .Where(x => x.Length > 0)];
             }
 
@@ -240,6 +240,8 @@ public static class LiveReader
     {
         var schema = Schemas.GetOrCreateValue(swis);
         if (schema.Read) return schema;
+        // Filled apart and kept only once whole: two callers at once, or a retry after a failed lookup, never add twice.
+        schema = new Schema();
 
         async Task<List<string>> ColumnsAsync(string entity)
         {
@@ -286,6 +288,7 @@ public static class LiveReader
                 $"Events from {(schema.Logs.Count == 0 ? "nowhere" : string.Join(", ", schema.Logs.Select(l => l.Entity)))}; " +
                 $"VRF state {(schema.Vrf is { } vrf ? "from " + vrf.Entity + "." + vrf.Status : "not kept")}.");
             schema.Read = true;
+            Schemas.AddOrUpdate(swis, schema);
         }
         catch (SwisRequestException ex)
         {

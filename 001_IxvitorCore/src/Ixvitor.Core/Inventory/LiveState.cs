@@ -26,13 +26,15 @@ public static class LiveState
                                 .OrderBy(e => e.TimeUtc))
         {
             var peerId = nodeOfIp(e.Peer!);
-            var key = peerId is int peer && peer != e.NodeId ? Pair(e.NodeId, peer) : $"{e.NodeId}>{e.Peer}";
-            latest[key] = e;
+            latest[$"{e.NodeId}>{e.Peer}"] = e;
+            if (peerId is int peer && peer != e.NodeId) latest[Pair(e.NodeId, peer)] = e;
         }
         if (latest.Count == 0) return polled;
         return polled.Select(a =>
         {
-            var key = a.PeerId is int p ? Pair(a.NodeId, p) : $"{a.NodeId}>{a.PeerIp}";
+            // By the pair only where it is this end's one adjacency to that peer; else by the address the message named.
+            var key = a.PeerId is int p && polled.Count(b => b.NodeId == a.NodeId && b.PeerId == p) == 1
+                ? Pair(a.NodeId, p) : $"{a.NodeId}>{a.PeerIp}";
             if (!latest.TryGetValue(key, out var e)
                 && !latest.TryGetValue($"{a.NodeId}>{a.PeerIp}", out e)) return a;
             var up = e.Kind == EventKind.NeighborUp;

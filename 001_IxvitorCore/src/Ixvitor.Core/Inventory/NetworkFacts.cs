@@ -30,7 +30,7 @@ public sealed class NetworkFacts
             set.Add(value);
 
             if (!string.IsNullOrWhiteSpace(label))
-                _labels.TryAdd((facet, value), label.Trim());
+                _labels.TryAdd((facet.ToUpperInvariant(), value.ToUpperInvariant()), label.Trim());
             return this;
         }
 
@@ -93,7 +93,7 @@ public sealed class NetworkFacts
             : new HashSet<string>());
 
     public string Label(string facet, string value) =>
-        _labels.TryGetValue((facet, value), out var l) ? l : value;
+        _labels.TryGetValue((facet.ToUpperInvariant(), value.ToUpperInvariant()), out var l) ? l : value;
 
     /// <summary>Value → node count, for the picker, restricted to nodes that can still match.
     /// Naturally sorted: lon-lsa01 before lon-lsa10.</summary>

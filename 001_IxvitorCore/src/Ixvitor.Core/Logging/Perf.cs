@@ -89,7 +89,8 @@ public static class Perf
     private static void Prune(Stat s, long now)
     {
         long cutoff = now - (long)(RecentWindow.TotalSeconds * Stopwatch.Frequency);
-        while (s.Recent.TryPeek(out (long At, long Ticks) first) && first.At < cutoff) s.Recent.TryDequeue(out _);
+        lock (s) // two prunes at once would both take the same old run, and with it a recent one
+            while (s.Recent.TryPeek(out (long At, long Ticks) first) && first.At < cutoff) s.Recent.TryDequeue(out _);
     }
 
     /// <summary>Every part measured so far, slowest recently first, then by total since the last reset.</summary>

@@ -28,7 +28,7 @@ public sealed record ServerInfo(string? Version, int? NodeCount, int? LinkCount,
             var rows = await swis.QueryAsync(swql, null, ct);
             return rows.FirstOrDefault()?[column]?.ToString();
         }
-        catch (SwisRequestException e)
+        catch (Exception e) when (e is SwisRequestException or SwisConnectionException)
         {
             Logging.AppLog.Instance.Debug("Server", $"Optional query failed ({e.Message})");
             return null;

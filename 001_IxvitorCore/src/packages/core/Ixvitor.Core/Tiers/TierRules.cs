@@ -38,7 +38,7 @@ public sealed class TierRules
         foreach (var part in text.Split(new[] { ',', ';', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             var kv = part.Split('=', 2, StringSplitOptions.TrimEntries);
-            if (kv.Length != 2 || !Enum.TryParse<Tier>(kv[1], ignoreCase: true, out var t))
+            if (kv.Length != 2 || !Enum.TryParse<Tier>(kv[1], ignoreCase: true, out var t) || !Enum.IsDefined(t))
             { error = $"\"{part}\" should look like value=Tier (tiers: {string.Join(", ", Enum.GetNames<Tier>())})."; return false; }
             parsed[kv[0]] = t;
         }

@@ -54,7 +54,7 @@ public sealed class UpdateChecker(HttpClient http, IReadOnlyDictionary<string, E
             return new UpdateCheck(manifest, UpdateOutcome.Available,
                 $"Ixvitor {manifest.Version.ToString(3)} is available.");
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested)
         {
             _log.Debug(Source, $"Update check skipped ({e.Message}).");
             return new UpdateCheck(null, UpdateOutcome.Unreachable,

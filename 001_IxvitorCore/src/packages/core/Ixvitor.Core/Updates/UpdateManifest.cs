@@ -56,7 +56,8 @@ public sealed record UpdateManifest(Version Version, Uri Url, string Sha256, lon
             var size = (long?)p["size"] ?? 0;
             if (size <= 0) return null;
             DateTime.TryParse((string?)p["published"], null, DateTimeStyles.RoundtripKind, out var published);
-            return new UpdateManifest(version, url, sha, size, (string?)p["notes"] ?? "", published.ToUniversalTime());
+            // Kept as three numbers, as every caller writes it: the site may write 0.9 for 0.9.0.
+            return new UpdateManifest(Normal(version), url, sha, size, (string?)p["notes"] ?? "", published.ToUniversalTime());
         }
         catch (Exception e) when (e is LicenseFormatException or FormatException or InvalidOperationException)
         {

@@ -29,10 +29,11 @@ public class MapEditorTests : IDisposable
     public void Dispose() => _open.ForEach(e => e.StopLiveStatus());
 
     // "Ixvitor Test Map": HQ devices 4, 6-10 and a node (99) SolarWinds no longer has; tagged 192.0.2.0/24.
-    private async Task<MapEditorViewModel> Open(string name = "Ixvitor Test Map")
+    private async Task<MapEditorViewModel> Open(string name = "Ixvitor Test Map", AppState? state = null)
     {
-        var map = (await _state.Session.Maps.ListMapsAsync()).Single(m => m.DisplayName == name);
-        var editor = new MapEditorViewModel(_state, map);
+        state ??= _state;
+        var map = (await state.Session.Maps.ListMapsAsync()).Single(m => m.DisplayName == name);
+        var editor = new MapEditorViewModel(state, map);
         _open.Add(editor);
         await editor.LoadAsync();
         Assert.Null(editor.Error);
@@ -132,6 +133,19 @@ public class MapEditorTests : IDisposable
         Assert.Equal(DeviceHealth.Unknown, editor.Workspace.HealthOf(Node(editor, 8)));
         Assert.Equal(DeviceHealth.Up, editor.Workspace.HealthOf(Node(editor, 4)));
         Assert.Contains("2 device(s) turn Unreachable", editor.Workspace.SimulationText);
+    }
+
+    [Fact]
+    public async Task Refreshing_node_details_while_the_server_cannot_be_reached_keeps_the_panel()
+    {
+        var swis = new FailingSwis(new DemoSwis());
+        var editor = await Open(state: new AppState(new Session(swis, new ServerAddress("demo.local", 17774, null), false, backupFolder: _backups)));
+        await editor.Details.ShowAsync(Node(editor, 6));
+
+        swis.Unreachable = "Orion.Dependencies";
+        await editor.Details.RefreshCommand.ExecuteAsync(null);
+
+        Assert.Equal(2, editor.Details.DependsOn.Count);
     }
 
     [Fact]

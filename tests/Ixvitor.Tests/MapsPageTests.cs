@@ -78,6 +78,21 @@ public class MapsPageTests
     }
 
     [Fact]
+    public async Task Update_outdated_maps_says_why_when_the_devices_cannot_be_read()
+    {
+        var swis = new FailingSwis(new DemoSwis());
+        var maps = new MapsViewModel(new AppState(new Session(swis, new ServerAddress("demo.local", 17774, null), false, backupFolder: _backups)),
+            _ => { }, _ => { }, _ => { });
+        await maps.RefreshCommand.ExecuteAsync(null);
+        var chosen = await maps.OutdatedAsync();
+
+        swis.Unreachable = "Orion.TopologyConnections";
+        await maps.UpdateAllAsync(chosen);
+
+        Assert.Contains("Couldn't reach", maps.Error);
+    }
+
+    [Fact]
     public async Task Devices_on_no_map_are_listed_and_network_only_leaves_out_endpoints()
     {
         await Scan("Lab Rack");

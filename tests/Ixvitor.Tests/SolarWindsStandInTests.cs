@@ -32,6 +32,7 @@ public class SolarWindsStandInTests
         var (login, outcome) = await SignInAsync(standIn, Password);
 
         Assert.Equal(LoginOutcome.Success, outcome);
+        Assert.Empty(LocalSettings.Load().TrustedCertificates);    // trusted for this session only: Remember Me is off
         var inventory = await new AppState(login.Session!).InventoryAsync();
         Assert.Contains(inventory.Nodes, n => n.Caption == "core-sw-01.example.net");
         Assert.Equal(new AccountRights(true, true), await AccountRights.ReadAsync(login.Session!.Client));

@@ -23,6 +23,9 @@ public sealed class Session : IDisposable
     public ISwis Client { get; }
     public ServerAddress Address { get; }
 
+    /// <summary>The certificate the user trusted at sign-in; settings keep it only when Remember Me is on.</summary>
+    public string? PinnedThumbprint { get; init; }
+
     public DateTime ConnectedAt { get; } = DateTime.Now;
     public bool IsDemo => Client is DemoSwis;
     public MapRepository Maps { get; }

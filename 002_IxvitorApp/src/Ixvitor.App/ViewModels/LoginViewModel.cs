@@ -100,7 +100,7 @@ public sealed partial class LoginViewModel : ObservableObject
                 address, Username.Trim(), password,
                 certificateThumbprint: trusted ? certificate.Thumbprint : null);
 
-            Session = new Session(client, address, trusted);
+            Session = new Session(client, address, trusted) { PinnedThumbprint = trusted ? certificate.Thumbprint : null };
             Remember(serverKey, trusted ? certificate.Thumbprint : null, password);
             return LoginOutcome.Success;
         }
@@ -125,7 +125,7 @@ public sealed partial class LoginViewModel : ObservableObject
     {
         _settings.Server = Server.Trim();
         _settings.RememberMe = RememberMe;
-        if (pinnedThumbprint is not null)
+        if (RememberMe && pinnedThumbprint is not null)
             _settings.TrustedCertificates[certKey] = pinnedThumbprint;
 
         try

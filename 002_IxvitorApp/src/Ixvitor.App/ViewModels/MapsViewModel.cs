@@ -454,7 +454,7 @@ public sealed partial class MapsViewModel(
         }
         catch (Exception ex) when (ex is SwisConnectionException or SwisRequestException)
         {
-            Error = ex.Message;
+            failed.Add(ex.Message); // shown after the refresh, which clears Error
         }
         finally
         {

@@ -341,7 +341,7 @@ public sealed partial class NodeDetailsViewModel : ObservableObject
         {
             _dependencies = await DependencyPlanner.ExistingAsync(_swis);
         }
-        catch (SwisRequestException ex)
+        catch (Exception ex) when (ex is SwisConnectionException or SwisRequestException)
         {
             // Keep what's on the panel rather than blanking it if the table can't be read.
             AppLog.Instance.Warning(Source, "Couldn't read dependencies: " + ex.Message);

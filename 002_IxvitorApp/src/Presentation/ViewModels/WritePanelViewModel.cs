@@ -122,7 +122,7 @@ public sealed partial class WritePanelViewModel : ObservableObject
         {
             // The console usually serves the same certificate as the API; the one pinned at sign-in is trusted here too.
             var web = await swis.SignInToWebConsoleAsync(console,
-                settings.TrustedCertificates.GetValueOrDefault(session.Address.ToString()));
+                session.PinnedThumbprint ?? settings.TrustedCertificates.GetValueOrDefault(session.Address.ToString()));
             settings.WebConsoles[session.Address.Host] = console.GetLeftPart(UriPartial.Authority);
             settings.Save();
             session.WebSignInFailure = null;

@@ -27,6 +27,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
     [ObservableProperty] private bool _showsHealth;
     [ObservableProperty] private string? _siteProperty;
     private IReadOnlyDictionary<int, string>? _siteGroups;
+    private int _siteFetch;   // a newer choice abandons an older fetch still in flight
 
     /// <summary>Fetches the value of a property for each node. Set by the shell.</summary>
     public Func<string, Task<IReadOnlyDictionary<int, string>>>? LoadPropertyValues { get; set; }
@@ -34,6 +35,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
     /// <summary>Switch the site boxes to a property, or off (null), fetching its values once.</summary>
     public async Task ShowSiteBoxesAsync(string? property)
     {
+        int fetch = ++_siteFetch;
         if (property == null || LoadPropertyValues == null)
         {
             _siteGroups = null;
@@ -41,7 +43,9 @@ public sealed partial class LayoutWorkspace : ObservableObject
             Redraw();
             return;
         }
-        _siteGroups = await LoadPropertyValues(property);
+        var groups = await LoadPropertyValues(property);
+        if (fetch != _siteFetch) return;
+        _siteGroups = groups;
         SiteProperty = property;
         Redraw();
     }

@@ -78,7 +78,7 @@ public sealed partial class BuildViewModel : ObservableObject
         {
             _state.Rules.Overrides[node.NodeId] = tier;
             AppLog.Instance.Info(Source, $"{node.Label} set to {tier}.");
-            _ = ReclassifyAndLayoutAsync();
+            _ = Run("Sorting devices into tiers…", ReclassifyAndLayoutAsync);
         };
         CoreWords = string.Join(", ", state.Rules.Keywords[Tier.Core]);
         DistributionWords = string.Join(", ", state.Rules.Keywords[Tier.Distribution]);

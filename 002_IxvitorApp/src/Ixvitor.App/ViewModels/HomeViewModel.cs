@@ -34,7 +34,7 @@ public sealed class EventRow(NetworkEvent e, string device, DateTime nowUtc)
     public static string Ago(TimeSpan t)
     {
         if (t.TotalSeconds < 45) return "just now";
-        if (t.TotalMinutes < 60) return $"{Math.Max(1, (int)Math.Round(t.TotalMinutes))} min ago";
+        if (t.TotalMinutes < 60) return $"{Math.Max(1, (int)t.TotalMinutes)} min ago";
         return $"{(int)t.TotalHours} h {t.Minutes} min ago";
     }
 

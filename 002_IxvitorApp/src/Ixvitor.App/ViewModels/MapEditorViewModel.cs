@@ -810,6 +810,15 @@ public sealed partial class MapEditorViewModel : ObservableObject
             Done = $"Saved to \"{Map.DisplayName}\": {plan.Moves.Count} moved, " +
                    $"{plan.Adds.Count} added, {(plan.RemoveOthers ? plan.NotInLayout.Count : 0)} removed.";
 
+            // The saved baseline becomes what we just wrote, and the undo
+            // history no longer applies: it follows the file.
+            foreach (var p in moved.Concat(added))
+                _saved[p.Opid] = (p.X, p.Y);
+            foreach (var opid in removedOpids)
+                _saved.Remove(opid);
+            Workspace.ClearHistory();
+            UpdateChangeCounts();
+
             // New devices get SolarWinds dependencies too, set up the way the
             // builder would: against the device above them where there is one,
             // otherwise underneath a core device that's there to be that.
@@ -841,15 +850,6 @@ public sealed partial class MapEditorViewModel : ObservableObject
             Done += " Refresh the map in SolarWinds to see it.";
 
             await RememberChoicesAsync(added, removedOpids);
-
-            // The saved baseline becomes what we just wrote, and the undo
-            // history no longer applies: it follows the file.
-            foreach (var p in moved.Concat(added))
-                _saved[p.Opid] = (p.X, p.Y);
-            foreach (var opid in removedOpids)
-                _saved.Remove(opid);
-            Workspace.ClearHistory();
-            UpdateChangeCounts();
 
             // The map in SolarWinds changed, so a warning about an outside
             // edit no longer applies.

@@ -183,9 +183,10 @@ public sealed partial class MapFilterViewModel : ObservableObject
         }
             IsLoading = true;
             Error = null;
+            bool configs = UseConfigs;
         try
         {
-                Facts = await Loader(Scope(), UseConfigs);
+                Facts = await Loader(Scope(), configs);
                 IsLoaded = true;
                 Sources.Clear();
                 foreach (var s in Facts.Sources)
@@ -203,6 +204,7 @@ public sealed partial class MapFilterViewModel : ObservableObject
         {
                 IsLoading = false;
         }
+        if (configs != UseConfigs) await ReloadAsync();   // toggled while reading: read again with the new setting
     }
 
     /// <summary>

@@ -90,8 +90,8 @@ public partial class PreviewPanelView : UserControl
 	private void SearchInput_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
 		=> CloseIfIdle();
 
-	// The box grows in from the corner; the cursor goes into it once the
-	// dispatcher has finished showing it.
+	// The box grows in from the corner; when asked, the cursor goes into it
+	// once the dispatcher has finished showing it.
 	public void OpenSearch(bool focus)
 	{
 		if (!IsOpen)
@@ -106,7 +106,7 @@ public partial class PreviewPanelView : UserControl
 			SearchScale.BeginAnimation(ScaleTransform.ScaleYProperty, grow);
 			SearchBox.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(120)));
 		}
-		if (focus || !SearchInput.IsKeyboardFocusWithin)
+		if (focus && !SearchInput.IsKeyboardFocusWithin)
 			Dispatcher.BeginInvoke(new Func<bool>(() => SearchInput.Focus()), DispatcherPriority.Input);
 	}
 

@@ -240,7 +240,7 @@ public sealed partial class WritePanelViewModel : ObservableObject
         Plan = null;
 
         var map = SelectedMap;
-        if (map is null) return;
+        if (map is null) { IsBusy = false; return; }   // the newest call owns IsBusy: an older load won't reset it
 
         IsBusy = true;
         try

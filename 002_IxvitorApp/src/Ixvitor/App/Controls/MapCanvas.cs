@@ -229,7 +229,7 @@ public sealed class MapCanvas : FrameworkElement
     /// The outage loop: four slow pulses, then it holds at full strength.
     private static AnimationClock CreatePulse()
     {
-        var opacity = new DoubleAnimation(0.25, 1, TimeSpan.FromSeconds(1.1))
+        var opacity = new DoubleAnimation(1, 0.25, TimeSpan.FromSeconds(1.1))
         {
             AutoReverse = true,
             RepeatBehavior = new RepeatBehavior(4),
@@ -425,6 +425,7 @@ public sealed class MapCanvas : FrameworkElement
         SizeChanged += (_, e) =>
         {
             if (e.PreviousSize.Width == 0 || !_userAdjusted) Fit();  // a resized window keeps your framing
+            else RenderMiniMap();                                   // the overview sits by the bottom edge
             RenderGrid();
             RenderWatermark();
         };
@@ -586,6 +587,7 @@ public sealed class MapCanvas : FrameworkElement
     private void RenderScene()
     {
         using var _ = Perf.Measure("Map drawing");
+        long started = System.Diagnostics.Stopwatch.GetTimestamp();
         var pens = PensFor(_zoom);
         _sceneZoom = _zoom;
         using var dc = _scene.RenderOpen();
@@ -596,6 +598,7 @@ public sealed class MapCanvas : FrameworkElement
             DrawScene(dc, ws, pens, FontSize * _zoom >= MinReadableText, forExport: false, pulseLayer: true);
         RenderHalos();
         RenderMiniMap();
+        Record(System.Diagnostics.Stopwatch.GetElapsedTime(started).TotalMilliseconds);
     }
 
     /// Outage rings on their own layer, under the lines, so the pulse does not

@@ -122,7 +122,7 @@ public sealed partial class WritePanelViewModel : ObservableObject
         {
             // The console usually serves the same certificate as the API; the one pinned at sign-in is trusted here too.
             var web = await swis.SignInToWebConsoleAsync(console,
-                settings.TrustedCertificates.GetValueOrDefault(session.Address.ToString()));
+                session.PinnedThumbprint ?? settings.TrustedCertificates.GetValueOrDefault(session.Address.ToString()));
             settings.WebConsoles[session.Address.Host] = console.GetLeftPart(UriPartial.Authority);
             settings.Save();
             session.WebSignInFailure = null;
@@ -240,7 +240,7 @@ public sealed partial class WritePanelViewModel : ObservableObject
         Plan = null;
 
         var map = SelectedMap;
-        if (map is null) return;
+        if (map is null) { IsBusy = false; return; }   // the newest call owns IsBusy: an older load won't reset it
 
         IsBusy = true;
         try

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text.Json.Nodes;
 using Ixvitor.App.Services;
 using Ixvitor.App.ViewModels;
 using Ixvitor.Core.Licensing;
@@ -16,18 +15,6 @@ namespace Ixvitor.Tests;
 public class LicenseGateTests
 {
     static readonly ServerAddress Address = new("demo.local", 17774, null);
-
-    /// <summary>The demo's answers, but not a DemoSwis: the session treats it as a real server.</summary>
-    sealed class RealServer(DemoSwis demo) : ISwis
-    {
-        public string Host => demo.Host;
-        public string User => demo.User;
-        public string? WritesBlockedBy { get => demo.WritesBlockedBy; set => demo.WritesBlockedBy = value; }
-        public Task<IReadOnlyList<JsonObject>> QueryAsync(string swql, IReadOnlyDictionary<string, object?>? parameters = null, CancellationToken ct = default) => demo.QueryAsync(swql, parameters, ct);
-        public Task UpdateAsync(string uri, IReadOnlyDictionary<string, object?> properties, CancellationToken ct = default) => demo.UpdateAsync(uri, properties, ct);
-        public Task<string> CreateAsync(string entity, IReadOnlyDictionary<string, object?> properties, CancellationToken ct = default) => demo.CreateAsync(entity, properties, ct);
-        public Task DeleteAsync(string uri, CancellationToken ct = default) => demo.DeleteAsync(uri, ct);
-    }
 
     static string Temp() => Directory.CreateTempSubdirectory("ixvitor-gate").FullName;
 

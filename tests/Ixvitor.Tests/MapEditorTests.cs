@@ -147,7 +147,7 @@ public class MapEditorTests : IDisposable
     [Fact]
     public async Task Refreshing_node_details_while_the_server_cannot_be_reached_keeps_the_panel()
     {
-        var swis = new FailingSwis(new DemoSwis());
+        var swis = new RealServer(new DemoSwis());
         var editor = await Open(state: new AppState(new Session(swis, new ServerAddress("demo.local", 17774, null), false, backupFolder: _backups)));
         await editor.Details.ShowAsync(Node(editor, 6));
 

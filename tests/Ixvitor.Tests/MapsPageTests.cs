@@ -80,7 +80,7 @@ public class MapsPageTests
     [Fact]
     public async Task Update_outdated_maps_says_why_when_the_devices_cannot_be_read()
     {
-        var swis = new FailingSwis(new DemoSwis());
+        var swis = new RealServer(new DemoSwis());
         var maps = new MapsViewModel(new AppState(new Session(swis, new ServerAddress("demo.local", 17774, null), false, backupFolder: _backups)),
             _ => { }, _ => { }, _ => { });
         await maps.RefreshCommand.ExecuteAsync(null);

@@ -4,8 +4,11 @@ using Ixvitor.Core.Swis;
 
 namespace Ixvitor.Tests;
 
-/// <summary>The demo's answers, until <see cref="Unreachable"/> names a table: queries on it then fail as an unreachable server does.</summary>
-sealed class FailingSwis(DemoSwis demo) : ISwis
+/// <summary>
+/// The demo's answers, but not a DemoSwis: the session treats it as a real server. Once <see cref="Unreachable"/>
+/// names a table, queries on it fail as an unreachable server does.
+/// </summary>
+sealed class RealServer(DemoSwis demo) : ISwis
 {
     public string? Unreachable { get; set; }
 

@@ -30,11 +30,11 @@ public static class LiveState
             if (peerId is int peer && peer != e.NodeId) latest[Pair(e.NodeId, peer)] = e;
         }
         if (latest.Count == 0) return polled;
+        // By the pair only where it is this end's one adjacency to that peer; else by the address the message named.
+        var perPeer = polled.CountBy(a => (a.NodeId, a.PeerId)).ToDictionary();
         return polled.Select(a =>
         {
-            // By the pair only where it is this end's one adjacency to that peer; else by the address the message named.
-            var key = a.PeerId is int p && polled.Count(b => b.NodeId == a.NodeId && b.PeerId == p) == 1
-                ? Pair(a.NodeId, p) : $"{a.NodeId}>{a.PeerIp}";
+            var key = a.PeerId is int p && perPeer[(a.NodeId, p)] == 1 ? Pair(a.NodeId, p) : $"{a.NodeId}>{a.PeerIp}";
             if (!latest.TryGetValue(key, out var e)
                 && !latest.TryGetValue($"{a.NodeId}>{a.PeerIp}", out e)) return a;
             var up = e.Kind == EventKind.NeighborUp;

@@ -238,10 +238,9 @@ public static class LiveReader
     // Orion.Routing.VRF is the polled VRF state (OperStatus: 1 up / 2 down).
     private static async Task<Schema> SchemaAsync(ISwis swis, CancellationToken ct)
     {
-        var schema = Schemas.GetOrCreateValue(swis);
-        if (schema.Read) return schema;
+        if (Schemas.TryGetValue(swis, out var kept) && kept.Read) return kept;
         // Filled apart and kept only once whole: two callers at once, or a retry after a failed lookup, never add twice.
-        schema = new Schema();
+        var schema = new Schema();
 
         async Task<List<string>> ColumnsAsync(string entity)
         {

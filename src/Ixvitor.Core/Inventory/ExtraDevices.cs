@@ -40,8 +40,8 @@ public static class ExtraDevices
 
         // --- 1. Another address of a device, inside your ranges ---
         // A device that carries one of your addresses but is listed under a main IP outside them would otherwise be missed.
-        var all_addresses = await AllAddressesAsync(swis, log, ct);
-        foreach (var (id, ip) in all_addresses)
+        var allAddresses = await AllAddressesAsync(swis, log, ct);
+        foreach (var (id, ip) in allAddresses)
         {
             if (networks.Count == 0 || !all.ById.TryGetValue(id, out var n)) continue;
             if (!IPAddress.TryParse(ip, out var parsed) || !networks.Any(net => net.Contains(parsed))) continue;
@@ -61,7 +61,7 @@ public static class ExtraDevices
         var byIp = new Dictionary<string, NetworkNode>(StringComparer.OrdinalIgnoreCase);
         foreach (var n in all.Nodes)
             if (n.IpAddress is { } ip) byIp.TryAdd(ip, n);
-        foreach (var (id, ip) in all_addresses)
+        foreach (var (id, ip) in allAddresses)
             if (all.ById.TryGetValue(id, out var owner)) byIp.TryAdd(ip, owner);
 
         var byName = new Dictionary<string, NetworkNode>(StringComparer.OrdinalIgnoreCase);

@@ -722,7 +722,7 @@ public static class NetworkFactsLoader
         foreach (int mst in parsed.Values.SelectMany(c => c.MstPriority.Keys).Distinct())
             foreach (var (members, known) in Components(
                          parsed.Where(kv => UsesMst(kv.Value)).Select(kv => kv.Key).ToList(), MayRunMst))
-                Elect(members.Select(id => (id, parsed[id].MstPriority.TryGetValue(mst, out int p) ? p : parsed[id].GlobalPriority ?? 32768)).ToList(),
+                Elect(members.Select(id => (id, parsed[id].MstPriority.TryGetValue(mst, out int p) ? p : parsed[id].GlobalPriority ?? ConfigFacts.DefaultPriority)).ToList(),
                     $"MST {mst}", known);
 
         foreach (var group in picks.GroupBy(p => (p.Role, p.What)))
@@ -771,7 +771,7 @@ public static class NetworkFactsLoader
         {
             if (carriers.Count == 0) return;
             int best = carriers.Min(c => c.Priority);
-            if (best >= 32768) return;
+            if (best >= ConfigFacts.DefaultPriority) return;
             var tied = carriers.Where(c => c.Priority == best).ToList();
             string role = tied.Count == 1 || (tied.Count == 2 && tied.All(c => parsed[c.Id].PeerSwitch))
                 ? "Spanning-tree root" : "Root bridge tie";

@@ -644,10 +644,10 @@ public static class NetworkFactsLoader
             }
 
             var missing = latest.Values.Select(v => v.Id).Where(id => !ParsedConfigs.ContainsKey(id)).ToList();
-            foreach (string[] ids10 in missing.Chunk(ConfigChunk))
+            foreach (string[] batch in missing.Chunk(ConfigChunk))
             {
                 foreach (var row in await swis.QueryAsync(
-                             $"SELECT {cfgId}, {cfgText} FROM {archive} WHERE {cfgId} IN ({string.Join(",", ids10.Select(id => $"'{id}'"))})", ct: ct))
+                             $"SELECT {cfgId}, {cfgText} FROM {archive} WHERE {cfgId} IN ({string.Join(",", batch.Select(id => $"'{id}'"))})", ct: ct))
                 {
                     string? id = Text(row[cfgId]);
                     if (id is not null) ParsedConfigs[id] = ConfigFacts.Parse((string)row[cfgText]!);

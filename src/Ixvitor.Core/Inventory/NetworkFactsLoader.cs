@@ -64,7 +64,7 @@ public static class NetworkFactsLoader
             builder.Add("Model", id, n.MachineType);
         }
 
-        // DEVICE CONTEXT: the OS version, polling engine and location are columns the
+        // The OS version, polling engine and location are columns the
         // inventory query doesn't select.
         await NodeColumnsAsync(swis, builder, ids, log, ct);
 
@@ -662,7 +662,7 @@ public static class NetworkFactsLoader
             foreach (var (id, f) in parsed)
                 if (ids.Contains(id)) Merge(builder, id, f);
 
-            // SPANNING TREE ROLES: a fetched switch carries the VLANs its facts list, a peer
+            // For the spanning-tree roots, a fetched switch carries the VLANs its facts list, a peer
             // the VLANs the VLAN table gave it.
             AddRoots(builder, parsed, (id, vlan) => ids.Contains(id)
                     ? builder.Of("VLAN", id).Contains(vlan.ToString())

@@ -296,7 +296,7 @@ public static class LiveReader
         return schema;
     }
 
-    internal static int ColumnScore(NetworkEvent e) =>
+    internal static int DedupeRank(NetworkEvent e) =>
         (e.IsTrap ? 2 : 0) + (e.Summary.Contains("(line protocol)") ? 1 : 0);
 
     internal static string? FindColumn(List<string> cols, params string[] options)

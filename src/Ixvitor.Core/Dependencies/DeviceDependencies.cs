@@ -25,7 +25,7 @@ public static class DeviceDependencies
 
     /// <summary>
     /// Switches a device to manual: nothing is removed, manual parents are added by hand,
-    /// but Ixvitor' own dependencies are re-tagged as manual too so sync leaves them alone.
+    /// but Ixvitor's own dependencies are re-tagged as manual too so sync leaves them alone.
     /// </summary>
     public static async Task<int> MakeManualAsync(ISwis swis, NetworkNode device, CancellationToken ct = default)
     {

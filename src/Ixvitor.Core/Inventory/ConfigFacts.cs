@@ -210,7 +210,7 @@ public sealed partial class ConfigFacts
         var inner = Inner(path);
         var tag = path[^1];
         if (inner is ["protocols", "rstp" or "mstp" or "vstp"]) StpMode = inner[1];
-        if (inner is ["protocols", var p2] && JunRouting(p2) is { } name) Routing.Add(name);
+        if (inner is ["protocols", var protocol] && JunRouting(protocol) is { } name) Routing.Add(name);
         if (inner is ["protocols", "ospf" or "ospf3", var area] && area.StartsWith("area ", StringComparison.OrdinalIgnoreCase))
             OspfAreas.Add(Area(area[5..].Trim()));
         if (tag.StartsWith("vrrp-group ", StringComparison.OrdinalIgnoreCase))

@@ -396,11 +396,11 @@ public sealed class MapCanvas : FrameworkElement
     {
         Focusable = true;                       // needed for the context menu's key bindings
         ClipToBounds = true;
-        ((DrawingVisual)_halos).Transform = _view;
-        ((DrawingVisual)_scene).Transform = _view;
-        ((DrawingVisual)_focus).Transform = _view;
-        ((DrawingVisual)_drag).Transform = _view;
-        ((DrawingVisual)_pulse).Transform = _view;
+        _halos.Transform = _view;
+        _scene.Transform = _view;
+        _focus.Transform = _view;
+        _drag.Transform = _view;
+        _pulse.Transform = _view;
         _layers = new VisualCollection(this) { _grid, _halos, _scene, _focus, _drag, _pulse, _watermark, _mini, _miniView };
 
         var dot = new GeometryDrawing(Frozen(new SolidColorBrush(Color.FromArgb(0x30, 0x8F, 0xA3, 0xC4))),

@@ -90,7 +90,7 @@ public sealed class MapCanvas : FrameworkElement
     {
         if (Icons.TryGetValue((tier, health, bold), out var cached)) return cached;
         var tierColor = TierColors[tier];
-        var (base0, _) = TierBrushes[tier];
+        var (tierFill, _) = TierBrushes[tier];
 
         Brush fill = health switch
         {
@@ -100,7 +100,7 @@ public sealed class MapCanvas : FrameworkElement
                 { GradientOrigin = new Point(0.35, 0.3) },
             DeviceHealth.Unknown => new LinearGradientBrush(Color.FromRgb(0x23, 0x2B, 0x3A),
                 Color.FromRgb(0x05, 0x08, 0x0F), 90),
-            _ => base0,
+            _ => tierFill,
         };
         Brush dot = health switch
         {

@@ -214,11 +214,11 @@ public partial class PreviewPanelView : UserControl
 
 		if (picked < 2)
 		{
-			var leave = new MenuItem { Header = "Tidy up as…", IsEnabled = ws.Nodes.Count > 1 };
-			leave.Items.Add(Item("Rows", null, true, () => ws.TidyUpAs(LayoutStyle.Layered), "Tier rows; best with redundant uplinks and meshes"));
-			leave.Items.Add(Item("A tree", null, true, () => ws.TidyUpAs(LayoutStyle.Tree), "Each device centred over what hangs off it; best for chains of switches"));
-			leave.Items.Add(Item("A wheel", null, true, () => ws.TidyUpAs(LayoutStyle.Radial), "Core in the middle, a ring per row; best for one very wide campus"));
-			menu.Items.Add(leave);
+			var tidyUpAs = new MenuItem { Header = "Tidy up as…", IsEnabled = ws.Nodes.Count > 1 };
+			tidyUpAs.Items.Add(Item("Rows", null, true, () => ws.TidyUpAs(LayoutStyle.Layered), "Tier rows; best with redundant uplinks and meshes"));
+			tidyUpAs.Items.Add(Item("A tree", null, true, () => ws.TidyUpAs(LayoutStyle.Tree), "Each device centred over what hangs off it; best for chains of switches"));
+			tidyUpAs.Items.Add(Item("A wheel", null, true, () => ws.TidyUpAs(LayoutStyle.Radial), "Core in the middle, a ring per row; best for one very wide campus"));
+			menu.Items.Add(tidyUpAs);
 		}
 
 		menu.Items.Add(new Separator());
@@ -416,7 +416,7 @@ public partial class PreviewPanelView : UserControl
 	{
 		// A read-only view of someone else's map has no business claiming those
 		// gestures can move anything.
-		var alter = Workspace?.AllowAddRemove == true;
+		var canAddRemove = Workspace?.AllowAddRemove == true;
 		var rows = new List<(string, string)>
 		{
 			("Drag a device", "Move it (snaps to the grid when you let go)"),
@@ -432,7 +432,7 @@ public partial class PreviewPanelView : UserControl
 			("Double-click empty space", "Fit the whole map"),
 			("Mini-map (bottom right)", "Click or drag to jump around a big map")
 		};
-		if (alter)
+		if (canAddRemove)
 		{
 			rows.Insert(0, ("Click a device", "Status, hardware health and dependencies"));
 			rows.Add(("Delete", "Remove the selected devices from the map"));

@@ -64,7 +64,7 @@ public partial class App : Application
         AppLog.Instance.Info("App", "Demo: a made-up network; nothing connects to SolarWinds.");
         return new Session(
             new DemoSwis(),
-            new ServerAddress(DemoTour.Active ? "solarwinds.example.net" : "demo.local", 17774, null),
+            new ServerAddress(DemoTour.Active ? "solarwinds.example.net" : "demo.local", ServerAddress.DefaultSwisPort, null),
             false);
     }
 

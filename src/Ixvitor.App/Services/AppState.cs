@@ -49,8 +49,7 @@ public sealed class AppState
         {
             if (_inventory is null || reload)
             {
-                var inv = await InventoryLoader.LoadAsync(Session.Client);
-                _inventory = inv;
+                _inventory = await InventoryLoader.LoadAsync(Session.Client);
             }
             return _inventory;
         }

@@ -520,7 +520,7 @@ public sealed class DemoSwis : ISwis
         if (swql.Contains("Orion.HardwareHealth.HardwareInfo"))
         {
             var hid = Convert.ToInt32(parameters!["id"]);
-            IReadOnlyList<JsonObject> answer = hid is 12 or 14 or 16 or 17
+            return hid is 12 or 14 or 16 or 17
                 ? Array.Empty<JsonObject>()
                 : new[] { new JsonObject
                 {
@@ -528,7 +528,6 @@ public sealed class DemoSwis : ISwis
                     ["Status"] = hid == 7 ? 3 : 1,
                     ["StatusDescription"] = hid == 7 ? "Warning" : "Up",
                 } };
-            return answer;
         }
 
         if (swql.Contains("Orion.HardwareHealth.HardwareItem"))

@@ -100,8 +100,8 @@ public partial class MapEditorWindow : FluentWindow
     }
 
     /// <summary>
-    /// The single compatibility-gated write path for the map editor: confirm the
-    /// Core clears this SolarWinds build, save, then run the readback audit.
+    /// The single compatibility-gated write path for the map editor: check this
+    /// SolarWinds version and map format first, save, then ask whether it worked.
     /// </summary>
     private async Task SaveCheckedAsync()
     {

@@ -75,15 +75,15 @@ public sealed partial class LoginViewModel : ObservableObject
             BusyText = "Checking the server's certificate…";
             var certificate = await ServerCertificate.FetchAsync(address.Host, address.Port);
 
-            var trusted = !certificate.TrustedBySystem;
+            var pinned = !certificate.TrustedBySystem;
             var serverKey = $"{address.Host}:{address.Port}";
 
             // Seed this session from the saved trust if it still matches the certificate.
             var savedThumbprint = _settings.TrustedCertificates.GetValueOrDefault(serverKey);
-            if (trusted && Same(savedThumbprint, certificate.Thumbprint) && _trustedThumbprint is null)
+            if (pinned && Same(savedThumbprint, certificate.Thumbprint) && _trustedThumbprint is null)
                 _trustedThumbprint = certificate.Thumbprint;
 
-            if (trusted && !Same(_trustedThumbprint, certificate.Thumbprint))
+            if (pinned && !Same(_trustedThumbprint, certificate.Thumbprint))
             {
                 CertificateChanged = savedThumbprint is not null; // different from the one we trusted before
                 if (CertificateChanged)
@@ -98,10 +98,10 @@ public sealed partial class LoginViewModel : ObservableObject
             credentialsSent = true;
             var client = await SwisClient.ConnectAsync(
                 address, Username.Trim(), password,
-                certificateThumbprint: trusted ? certificate.Thumbprint : null);
+                certificateThumbprint: pinned ? certificate.Thumbprint : null);
 
-            Session = new Session(client, address, trusted) { PinnedThumbprint = trusted ? certificate.Thumbprint : null };
-            Remember(serverKey, trusted ? certificate.Thumbprint : null, password);
+            Session = new Session(client, address, pinned) { PinnedThumbprint = pinned ? certificate.Thumbprint : null };
+            Remember(serverKey, pinned ? certificate.Thumbprint : null, password);
             return LoginOutcome.Success;
         }
         catch (Exception ex) when (ex is SwisAuthException or SwisConnectionException or SwisRequestException)

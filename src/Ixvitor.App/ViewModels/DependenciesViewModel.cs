@@ -114,14 +114,14 @@ public sealed partial class DependenciesViewModel : ObservableObject
             }
 
             _existing = await DependencyPlanner.ExistingAsync(_state.Session.Client);
-            var mine = _existing.Count(e => e.AutoManaged);
+            var automatic = _existing.Count(e => e.AutoManaged);
             OwnCount = _existing.Count(e => e.CreatedByIxvitor);
-            var hasManual = _existing.Where(e => e.IsManual)
+            var manualDevices = _existing.Where(e => e.IsManual)
                 .Select(e => e.ChildUri).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-            ExistingText = $"SolarWinds has {_existing.Count} dependencies: {mine} automatic, "
-                         + $"{OwnCount} created by Ixvitor. {hasManual} device(s) are on "
+            ExistingText = $"SolarWinds has {_existing.Count} dependencies: {automatic} automatic, "
+                         + $"{OwnCount} created by Ixvitor. {manualDevices} device(s) are on "
                          + "manual (hand-picked parents) and are left alone.";
-            AutoManagedWarning = mine > 0;
+            AutoManagedWarning = automatic > 0;
 
             var chosen = Root?.NodeId;   // clearing the ComboBox's items sets Root to null
             Roots.Clear();

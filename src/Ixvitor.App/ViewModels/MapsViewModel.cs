@@ -165,7 +165,7 @@ public sealed partial class MapsViewModel(
             // small — only the reads are the cost — so six are enough to keep SWIS
             // busy without flooding it.
             using var gate = new SemaphoreSlim(Parallel);
-            (string opid, IReadOnlyList<MapDevice> devices, MapTag tag)?[] loaded =
+            (string projectId, IReadOnlyList<MapDevice> devices, MapTag tag)?[] loaded =
                 await Task.WhenAll(rows.Select(async row =>
                 {
                     await gate.WaitAsync();
@@ -322,7 +322,7 @@ public sealed partial class MapsViewModel(
         Dictionary<string, NetworkNode> byOpid = inventory.Nodes.ToDictionary(n => n.Opid);
         IEnumerable<System.Net.IPAddress> ips = MapData.Devices(Details.Data)
             .Select(d => byOpid.GetValueOrDefault(d.Opid)?.Ip);
-        return string.Join(", ", MapTags.Suggest(ips).Select(s => s.Item1));
+        return string.Join(", ", MapTags.Suggest(ips).Select(s => s.Network));
     }
 
     /// <summary>The names of the custom properties SolarWinds offers, for the tag editor.</summary>

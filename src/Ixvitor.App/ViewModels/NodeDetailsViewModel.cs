@@ -272,16 +272,16 @@ public sealed partial class NodeDetailsViewModel : ObservableObject
 
             if (_scope == null || _tiers == null) return;
 
-            var hand = DependsOn.Count(r => r.Dependency.IsManual);
-            if (hand > 0 && Confirm != null
+            var handPicked = DependsOn.Count(r => r.Dependency.IsManual);
+            if (handPicked > 0 && Confirm != null
                 && !await Confirm("Switch to automatic?",
-                    $"This removes {hand} hand-picked dependency(ies) on {device.Caption} and " +
+                    $"This removes {handPicked} hand-picked dependency(ies) on {device.Caption} and " +
                     "lets Ixvitor work out its parents from the links on this map.", "Switch"))
                 return;
 
             ManualPending = false;
-            var (_, links) = await DeviceDependencies.MakeAutomaticAsync(_swis, device, _scope, _tiers);
-            if (links == 0)
+            var (_, added) = await DeviceDependencies.MakeAutomaticAsync(_swis, device, _scope, _tiers);
+            if (added == 0)
                 AppLog.Instance.Warning(Source, "No parents found for " + device.Caption +
                     " from the links on this map.");
         });

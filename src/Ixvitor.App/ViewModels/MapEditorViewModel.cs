@@ -243,9 +243,8 @@ public sealed partial class MapEditorViewModel : ObservableObject
                 Tag = MapTag.Empty;
                 AppLog.Instance.Warning(Source, "Couldn't read the map's subnet tag (" + ex.Message + ").");
             }
-            var propertyValues = await MapFreshness.PropertyValuesAsync(
+            _propertyValues = await MapFreshness.PropertyValuesAsync(
                 _state.Session.Client, [Tag]);
-            _propertyValues = propertyValues;
             var freshness = await MapFreshness.CheckAsync(
                 _state.Session.Client, _loaded, _inventory, Tag);
             MissingDevices.Clear();
@@ -567,7 +566,7 @@ public sealed partial class MapEditorViewModel : ObservableObject
     private async Task ApplyLiveStateAsync(DateTime nowUtc, CancellationToken ct)
     {
         Workspace.SetDownLinks(
-            Ixvitor.Core.Inventory.LiveState.DownLinks(_events, _ports, nowUtc));
+            LiveState.DownLinks(_events, _ports, nowUtc));
 
         if (!Workspace.Filter.IsLoaded || _polledAdjacencies is null || _inventory is null)
             return;
@@ -701,11 +700,11 @@ public sealed partial class MapEditorViewModel : ObservableObject
                 NameList(onLinks.Select(h => h.Node.Label)) +
                 ". They look connected when they aren't. Arrange > Fix overlaps moves them clear."));
 
-        var onMap = nodes.Where(n => n.NodeId < 0).ToList();
-        if (onMap.Count > 0)
+        var notNodes = nodes.Where(n => n.NodeId < 0).ToList();
+        if (notNodes.Count > 0)
             items.Add(new CheckItem(StatusKind.Warning,
-                $"{onMap.Count} element(s) aren't SolarWinds nodes",
-                NameList(onMap.Select(n => n.Label)) +
+                $"{notNodes.Count} element(s) aren't SolarWinds nodes",
+                NameList(notNodes.Select(n => n.Label)) +
                 ". They may be deleted or unmanaged devices; select them and press Delete to tidy the map."));
 
         var linked = Workspace.Links.SelectMany(l => new[] { l.A, l.B }).ToHashSet();
@@ -875,12 +874,11 @@ public sealed partial class MapEditorViewModel : ObservableObject
         // A remove is a choice only where it parts from what was offered, or
         // from what was already offered and let go. Off a map entirely, away
         // from the tag, and moved to another map are not the same thing.
-        var newThis = added.Select(a => a.Opid).ToHashSet();
+        var addedOpids = added.Select(a => a.Opid).ToHashSet();
         var shown = MissingDevices.Select(d => d.Opid).ToHashSet();
-        var pass = _removedAsStale;
         var removed = removedOpids
-            .Where(o => shown.Contains(o) || pass.Contains(o))
-            .Where(o => !newThis.Contains(o))
+            .Where(o => shown.Contains(o) || _removedAsStale.Contains(o))
+            .Where(o => !addedOpids.Contains(o))
             .ToList();
         if (added.Count == 0 && removed.Count == 0)
             return;

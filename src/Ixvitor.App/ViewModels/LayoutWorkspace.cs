@@ -554,8 +554,8 @@ public sealed partial class LayoutWorkspace : ObservableObject
             node, candidate.Label, candidate.Tier, _inventory!, null);
         var byOpid = Nodes.DistinctBy(n => n.Opid).ToDictionary(n => n.Opid);
         var shifted = result.Shifted
-            .Where(s => byOpid.ContainsKey(s.Item1))
-            .Select(s => (Node: byOpid[s.Item1], FromX: byOpid[s.Item1].X, FromY: byOpid[s.Item1].Y, ToX: s.Item2, ToY: s.Item3))
+            .Where(s => byOpid.ContainsKey(s.Opid))
+            .Select(s => (Node: byOpid[s.Opid], FromX: byOpid[s.Opid].X, FromY: byOpid[s.Opid].Y, ToX: s.X, ToY: s.Y))
             .ToList();
         foreach (var s in shifted)
         {
@@ -711,7 +711,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
             var along = even ? (int)Math.Round(from + i * step) : (horizontal ? n.X : n.Y);
             if (i > 0) along = Math.Max(along, previous + (horizontal ? MinDistanceX(ordered[i - 1], n) : RowHeight));
             along = LabelMetrics.Snap(along);
-            if (i > 0 && along <= previous) along = previous + 32;
+            if (i > 0 && along <= previous) along = previous + LabelMetrics.Grid;
             previous = along;
             var keep = keepOtherAxis ? (horizontal ? n.Y : n.X) : axis;
             moves.Add(horizontal ? (n, along, keep) : (n, keep, along));
@@ -728,10 +728,10 @@ public sealed partial class LayoutWorkspace : ObservableObject
 
     // ------------------------------------------------------- Nudging and undo
 
-    [RelayCommand] private void NudgeLeft() => Nudge(-32, 0);
-    [RelayCommand] private void NudgeRight() => Nudge(32, 0);
-    [RelayCommand] private void NudgeUp() => Nudge(0, -32);
-    [RelayCommand] private void NudgeDown() => Nudge(0, 32);
+    [RelayCommand] private void NudgeLeft() => Nudge(-LabelMetrics.Grid, 0);
+    [RelayCommand] private void NudgeRight() => Nudge(LabelMetrics.Grid, 0);
+    [RelayCommand] private void NudgeUp() => Nudge(0, -LabelMetrics.Grid);
+    [RelayCommand] private void NudgeDown() => Nudge(0, LabelMetrics.Grid);
 
     [RelayCommand] private void NudgeLeftFar() => Nudge(-128, 0);
     [RelayCommand] private void NudgeRightFar() => Nudge(128, 0);

@@ -4,7 +4,7 @@ using Ixvitor.Core.Health;
 
 namespace Ixvitor.App.ViewModels;
 
-/// <summary>One linked device in the Import tab's "LINKED DEVICES" table.</summary>
+/// <summary>One device at the other end of a dependency, in the node panel's lists of parents and children.</summary>
 public sealed record LinkedDeviceRow(
     string Name, string Origin, StatusInfo Status, bool OnThisMap,
     ExistingDependency Dependency)

@@ -42,7 +42,7 @@ public sealed partial class VisioViewModel : ObservableObject
 
     public WritePanelViewModel Writer { get; }
 
-    /// <summary>Same workspace as the Drawio page, with tier changes disabled.</summary>
+    /// <summary>Same workspace as the Build page, with tier changes disabled.</summary>
     public LayoutWorkspace Workspace { get; } = new() { AllowTierChange = false };
     public ObservableCollection<string> PageNames { get; } = new();
     public ObservableCollection<MatchRow> Rows { get; } = new();
@@ -173,7 +173,7 @@ public sealed partial class VisioViewModel : ObservableObject
         Workspace.Load(_inventory, placements, tiers);
 
         // Topology alone misses SolarWinds-only links. Pull those from each device's own config,
-        // like the Drawio page does.
+        // like the Build page does.
         var inventory = _inventory;
         Workspace.Filter.Loader = (scope, configs) =>
             NetworkFactsLoader.LoadAsync(_state.Session.Client, inventory, scope, configs);

@@ -189,9 +189,9 @@ public sealed partial class VisioViewModel : ObservableObject
             var known = _inventory.Links.Select(l => (Math.Min(l.A, l.B), Math.Max(l.A, l.B))).ToHashSet();
             var extras = _pages[page].Connections
                 .Where(c => nodeOfShape.ContainsKey(c.FromShapeId) && nodeOfShape.ContainsKey(c.ToShapeId))
-                .Select(c => (nodeOfShape[c.FromShapeId], nodeOfShape[c.ToShapeId]))
-                .Where(c => c.Item1 != c.Item2
-                         && !known.Contains((Math.Min(c.Item1, c.Item2), Math.Max(c.Item1, c.Item2))))
+                .Select(c => (From: nodeOfShape[c.FromShapeId], To: nodeOfShape[c.ToShapeId]))
+                .Where(c => c.From != c.To
+                         && !known.Contains((Math.Min(c.From, c.To), Math.Max(c.From, c.To))))
                 .Distinct()
                 .ToList();
             Workspace.DrawingOnlyLinks.AddRange(extras);

@@ -572,16 +572,16 @@ public sealed partial class MapEditorViewModel : ObservableObject
             return;
         if (_nodeOfIp == null && _events.Any(e => e.Peer is not null))
         {
-            var map = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var byIp = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (var node in _inventory.Nodes)
             {
                 var ip = node.Ip;
-                if (ip != null) map.TryAdd(ip.ToString(), node.NodeId);
+                if (ip != null) byIp.TryAdd(ip.ToString(), node.NodeId);
             }
             // Peers of traps can be extra devices too.
             foreach (var (id, ip) in await ExtraDevices.AllAddressesAsync(_state.Session.Client, AppLog.Instance, ct))
-                map.TryAdd(ip, id);
-            _nodeOfIp = map;
+                byIp.TryAdd(ip, id);
+            _nodeOfIp = byIp;
         }
         Workspace.Filter.UpdateLive(
             LiveState.Adjacencies(_polledAdjacencies, _events, ip =>

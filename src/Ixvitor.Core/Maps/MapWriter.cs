@@ -161,9 +161,9 @@ public static class MapWriter
 
         var backup = repo.Backup(project);
         Apply(project, plan);
-        var removedPills = (project.Graph?["NodeRules"] as JsonArray)?.Count ?? project.EntityCount;
+        var entityCount = (project.Graph?["NodeRules"] as JsonArray)?.Count ?? project.EntityCount;
         log.Info(Source, $"Writing \"{map.DisplayName}\": {plan.Summary}.");
-        await repo.WriteAllAsync(project, removedPills, ct);
+        await repo.WriteAllAsync(project, entityCount, ct);
 
         //  Read it back and compare.
         var readBack = await repo.LoadAsync(map, ct);

@@ -210,7 +210,7 @@ public static class MapWriter
             },
             ["children"] = new JsonArray(),
             ["theme"] = new JsonObject { ["type"] = "ThemeType.default", ["paletteType"] = "PaletteType.light" },
-            ["type"] = "NodeType.default",
+            ["type"] = MapData.DeviceType,
         };
 
         element["id"] = opid;

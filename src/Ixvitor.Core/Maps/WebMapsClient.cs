@@ -270,7 +270,7 @@ public sealed partial class WebMapsClient : IWebMaps, IDisposable
             },
             ["children"] = new JsonArray(),
             ["theme"] = new JsonObject { ["paletteType"] = "PaletteType.light", ["type"] = "ThemeType.default" },
-            ["mapGrid"] = new JsonObject { ["snapToGrid"] = true, ["showGrid"] = false, ["gridSize"] = 32 },
+            ["mapGrid"] = new JsonObject { ["snapToGrid"] = true, ["showGrid"] = false, ["gridSize"] = MapData.GridSize },
             ["addDynamicLinksByType"] = new JsonObject
             {
                 ["addDependency"] = true, ["addL2"] = true, ["addL3"] = true, ["addAdm"] = true,

@@ -6,7 +6,7 @@ using Ixvitor.Core.Swis;
 namespace Ixvitor.Core.Maps;
 
 /// <summary>
-/// Where the map's LINK_ALIAS_METRICS property is now, and what the editor wants it to be. Stored as the English words Ixvitor writes:
+/// Where the map's metricsPillVisibility property is now, and what the editor wants it to be. Stored as the English words Ixvitor writes:
 /// "always", "problematic", "never".
 /// </summary>
 public static class LinkMetricsValues
@@ -47,7 +47,7 @@ public sealed class MapChangePlan
     public required bool RemoveOthers { get; init; }
 
     /// <summary>
-    /// What the map's LINK_ALIAS_METRICS property will be set to, stored as its English words — or null to leave it as it is.
+    /// What the map's metricsPillVisibility property will be set to, stored as its English words — or null to leave it as it is.
     /// </summary>
     public string? MetricsChange { get; init; }
 

@@ -193,13 +193,12 @@ public static class MapCreator
                                     or InvalidDataException)
         {
             // Don't leave half a map behind: best-effort removal, newest entry first.
-            foreach (var id in created.AsEnumerable().Reverse())
+            foreach (var uri in created.AsEnumerable().Reverse())
             {
-                graphUri = id;
-                try { await swis.DeleteAsync(graphUri, ct); }
+                try { await swis.DeleteAsync(uri, ct); }
                 catch (SwisRequestException)
                 {
-                    log.Warning(Source, $"Couldn't remove the partly created map entry {graphUri}; remove it in SolarWinds if it shows up.");
+                    log.Warning(Source, $"Couldn't remove the partly created map entry {uri}; remove it in SolarWinds if it shows up.");
                 }
             }
             log.Error(Source, $"Creating \"{name}\" failed: {e.Message} (API: {support})");

@@ -29,14 +29,14 @@ public static class MapFreshness
         NetworkFacts? facts = null)
     {
         // One node per Opid.
-        var byId = inventory.Nodes.GroupBy(n => n.Opid).ToDictionary(g => g.Key, g => g.First());
+        var byOpid = inventory.Nodes.GroupBy(n => n.Opid).ToDictionary(g => g.Key, g => g.First());
         // A NodeOpid can appear twice in one project's Devices[]; both copies read as placed.
         var deviceList = devices.ToList();
         var placed = new HashSet<int>();
         var stale = new List<StaleDevice>();
         foreach (var d in deviceList)
         {
-            if (!byId.TryGetValue(d.Opid, out var node))
+            if (!byOpid.TryGetValue(d.Opid, out var node))
             {
                 // Orion nodes only: Other-type stubs have no NodeOpid to poll, so nothing
                 // can ever resolve one again.

@@ -92,7 +92,7 @@ public static class LinkClearance
         System.Collections.Generic.IReadOnlyCollection<(int A, int B)> links,
         Placement me, int x, int y, int reachX = 10, int reachY = 4, int stepY = 1, bool downOnly = false)
     {
-        const int g = 32;
+        const int g = LabelMetrics.Grid;
         var at = others.GroupBy(p => p.NodeId).ToDictionary(h => h.Key, j => j.First());
         var segs = Segments(at, links.Where(l => l.A != me.NodeId && l.B != me.NodeId));
         // The nodes she shares a link with: a cell is only clear if none of those links

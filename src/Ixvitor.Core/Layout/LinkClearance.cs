@@ -102,7 +102,7 @@ public static class LinkClearance
             .Select(id => at.GetValueOrDefault(id))
             .OfType<Placement>()
             .ToList();
-        var servers = others.Select(o => new PlacedItem(o.Opid, o.Label, o.X, o.Y)).ToList();
+        var otherItems = others.Select(o => new PlacedItem(o.Opid, o.Label, o.X, o.Y)).ToList();
         foreach (var (cx, cy) in Enumerable.Range(-reachX, 2 * reachX + 1)
             .SelectMany(dx => Enumerable.Range(downOnly ? 0 : -reachY, downOnly ? reachY + 1 : 2 * reachY + 1),
                 (dx, dy) => (dx, dy))
@@ -111,7 +111,7 @@ public static class LinkClearance
         {
             if (segs.Any(s => Near(cx, cy, s))) continue;
             var meHere = new PlacedItem(me.Opid, me.Label, cx, cy);
-            if (servers.Any(o => OverlapChecker.Touch(meHere, o, 12) is not null)) continue;
+            if (otherItems.Any(o => OverlapChecker.Touch(meHere, o, 12) is not null)) continue;
             // Her own links from this cell must not run over anyone else.
             if (neighbours.Any(n => others.Any(o => o.NodeId != n.NodeId
                     && Near(o.X, o.Y, new Segment(me.NodeId, n.NodeId, cx, cy, n.X, n.Y)))))

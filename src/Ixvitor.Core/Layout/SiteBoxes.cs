@@ -15,7 +15,7 @@ public static class SiteBoxes
         System.Collections.Generic.IEnumerable<(int NodeId, string Label, int X, int Y)> nodes,
         System.Collections.Generic.IReadOnlyDictionary<int, string> groupOf)
     {
-        var out_ = new System.Collections.Generic.List<SiteBox>();
+        var boxes = new System.Collections.Generic.List<SiteBox>();
         foreach (var g in nodes.Where(n => groupOf.TryGetValue(n.NodeId, out var s)
                                            && !string.IsNullOrWhiteSpace(s))
                               .GroupBy(n => groupOf[n.NodeId].Trim(), System.StringComparer.OrdinalIgnoreCase))
@@ -31,9 +31,9 @@ public static class SiteBoxes
                     right = System.Math.Max(right, b.Right);
                     bottom = System.Math.Max(bottom, b.Bottom);
                 }
-            out_.Add(new SiteBox(g.Key, new Box(left - Padding, top - Padding - Header,
+            boxes.Add(new SiteBox(g.Key, new Box(left - Padding, top - Padding - Header,
                 right - left + 2 * Padding, bottom - top + 2 * Padding + Header), g.Count()));
         }
-        return out_.OrderBy(b => b.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
+        return boxes.OrderBy(b => b.Name, System.StringComparer.OrdinalIgnoreCase).ToList();
     }
 }

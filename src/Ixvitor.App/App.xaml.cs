@@ -75,7 +75,7 @@ public partial class App : Application
         settings.Save();
         AppLog.Instance.Info(
             "Settings",
-            mode == "demo" ? "Ixvitor will start in the demo." : "Ixvitor will start with your SolarWinds.");
+            mode == StartModes.Demo ? "Ixvitor will start in the demo." : "Ixvitor will start with your SolarWinds.");
         return mode;
     }
 
@@ -83,7 +83,7 @@ public partial class App : Application
     {
         Session? session = null;
         string? mode = LocalSettings.Load().StartMode;
-        if (mode is not ("demo" or "full"))
+        if (mode is not (StartModes.Demo or StartModes.Full))
         {
             var choice = new StartChoiceWindow();
             if (choice.ShowDialog() != true || choice.Choice == null)
@@ -96,13 +96,13 @@ public partial class App : Application
             mode = SaveStartMode(choice.Choice);
         }
 
-        if (mode == "full")
+        if (mode == StartModes.Full)
         {
             var login = new LoginWindow();
             bool signedIn = login.ShowDialog() == true && login.Session != null;
             if (login.DemoRequested)
             {
-                SaveStartMode("demo");
+                SaveStartMode(StartModes.Demo);
             }
             else
             {

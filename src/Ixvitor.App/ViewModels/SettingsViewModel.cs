@@ -36,7 +36,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         _restart = restart;
 
         var local = LocalSettings.Load();
-        _startInDemo = local.StartMode == "demo" || (local.StartMode is null && session.IsDemo);
+        _startInDemo = local.StartMode == StartModes.Demo || (local.StartMode is null && session.IsDemo);
         _askCompatibility = local.AskCompatibility;
         _checkRevocationsOnline = local.CheckRevocationsOnline;
         _checkForUpdates = local.CheckForUpdates;
@@ -80,7 +80,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     partial void OnStartInDemoChanged(bool value)
     {
         var local = LocalSettings.Load();
-        local.StartMode = value ? "demo" : "full";
+        local.StartMode = value ? StartModes.Demo : StartModes.Full;
         local.Save();
         AppLog.Instance.Info("Settings", value
             ? "Ixvitor will start in the demo."

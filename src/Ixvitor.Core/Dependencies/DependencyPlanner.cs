@@ -54,7 +54,7 @@ public static class DependencyPlanner
     public static IReadOnlyList<ProposedDependency> Plan(NetworkInventory inv,
         IReadOnlyDictionary<int, TierAssignment> tiers, int rootId)
     {
-        using var perf = Perf.Measure("Dependency planning");
+        using var perf = Perf.Measure(Perf.Dependencies);
         if (!inv.ById.TryGetValue(rootId, out var root)) return [];
         var direction = "to " + root.ShortName;
 

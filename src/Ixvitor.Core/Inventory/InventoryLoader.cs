@@ -18,7 +18,7 @@ public static class InventoryLoader
         AppLog? log = null)
     {
         log ??= AppLog.Instance;
-        using var _ = Perf.Measure("Loading devices");
+        using var _ = Perf.Measure(Perf.Inventory);
 
         // Older servers may lack some of these columns. Fall back to fewer
         // requested columns rather than failing outright.

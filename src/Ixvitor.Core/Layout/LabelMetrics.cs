@@ -86,7 +86,7 @@ public static class OverlapChecker
     /// </summary>
     public static IReadOnlyList<Collision> Find(IReadOnlyList<PlacedItem> items, double gap = 12)
     {
-        using var _ = Logging.Perf.Measure("Overlap checks");
+        using var _ = Logging.Perf.Measure(Logging.Perf.Overlaps);
         var collisions = new List<Collision>();
         var sorted = items.OrderBy(i => i.X - LabelMetrics.LabelWidth(i.Label) / 2).ToList();
         for (var i = 0; i < sorted.Count; i++)

@@ -199,7 +199,7 @@ public sealed class SwisClient : ISwis, IDisposable
 	private async Task<string> SendAsync(HttpMethod method, string url, JsonNode? body, CancellationToken ct,
 		TimeSpan timeout)
 	{
-		using var span = Perf.Measure("SolarWinds requests");
+		using var span = Perf.Measure(Perf.Requests);
 		using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 		cts.CancelAfter(timeout);
 

@@ -10,7 +10,7 @@ public static class TierClassifier
         NetworkInventory inventory, TierRules rules,
         IReadOnlyDictionary<int, string>? criticalityValues = null)
     {
-        using var timing = Perf.Measure("Tier sorting");
+        using var timing = Perf.Measure(Perf.Tiers);
 
         var assigned = new Dictionary<int, TierAssignment>();
         var undecided = new List<NetworkNode>();

@@ -586,7 +586,7 @@ public sealed class MapCanvas : FrameworkElement
 
     private void RenderScene()
     {
-        using var _ = Perf.Measure("Map drawing");
+        using var _ = Perf.Measure(Perf.Drawing);
         long started = System.Diagnostics.Stopwatch.GetTimestamp();
         var pens = PensFor(_zoom);
         _sceneZoom = _zoom;
@@ -656,7 +656,7 @@ public sealed class MapCanvas : FrameworkElement
     /// repainted with its new position — the rest of the picture is untouched.
     private void RenderDrag()
     {
-        using var _ = Perf.Measure("Map drawing");
+        using var _ = Perf.Measure(Perf.Drawing);
         using var dc = _drag.RenderOpen();
         if (_moving.Count > 0 && Workspace is { } ws)
         {

@@ -323,7 +323,7 @@ public sealed class DemoSwis : ISwis
         IReadOnlyDictionary<string, object?>? parameters = null,
         CancellationToken ct = default)
     {
-        using var measure = Perf.Measure("SolarWinds requests");
+        using var measure = Perf.Measure(Perf.Requests);
 
         await Task.Delay(350, ct);
 

@@ -370,7 +370,7 @@ public sealed partial class LayoutWorkspace : ObservableObject
 
     partial void OnSearchTextChanged(string value)
     {
-        using var scope = Perf.Measure("Device search");
+        using var scope = Perf.Measure(Perf.Search);
         Suggestions.Clear();
         SearchNote = null;
         var q = value.Trim();

@@ -135,7 +135,7 @@ public sealed partial class MapEditorViewModel : ObservableObject
         if (ids.Count == 0)
             return;
 
-        using var timing = Perf.Measure("Live status");
+        using var timing = Perf.Measure(Perf.Status);
         try
         {
             var statuses = await NodeHealthReader.StatusesChunkedAsync(_state.Session.Client, ids, ct);

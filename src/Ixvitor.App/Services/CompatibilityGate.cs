@@ -1,4 +1,3 @@
-using Ixvitor.App.Services;
 using Ixvitor.Core;
 using Ixvitor.Core.Logging;
 using Ixvitor.Core.Maps;
